@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+
+namespace CalbeTor.Connections.Internal
+{
+  // Below is a bare-bones implementation of the observable pattern.
+  public class Observable<T> : IObservable<T>
+  {
+    private readonly List<IObserver<T>> _observers;
+
+    public Observable()
+    {
+      _observers = new List<IObserver<T>>();
+    }
+
+    public virtual IDisposable Subscribe(IObserver<T> observer)
+    {
+      lock (_observers)
+      {
+        // A repeat subscription is ignored, but each call still returns an unsubscriber for that
+        // observer.
+        if (!_observers.Contains(observer))
+          _observers.Add(observer);
+
+        return new Unsubscriber<T>(_observers, observer);
+      }
+    }
+
+    protected virtual void OnNext(T item)
+    {
+      foreach (var observer in _observers)
+        observer.OnNext(item);
+    }
+
+    protected virtual void OnError(Exception ex)
+    {
+      foreach (var observer in _observers)
+        observer.OnError(ex);
+    }
+
+    /// <summary>
+    /// Iterates a snapshot and rechecks membership, so observers removed during another's
+    /// OnCompleted are skipped.
+    /// </summary>
+    protected virtual void OnEnd()
+    {
+      foreach (var observer in _observers.ToArray())
+        if (_observers.Contains(observer))
+          observer.OnCompleted();
+
+      // Unsubscribers disposed after this find nothing to remove.
+      _observers.Clear();
+    }
+
+    public virtual bool IsSubscribing(IObserver<T> observer)
+    {
+      return _observers.Contains(observer);
+    }
+
+    private class Unsubscriber<TIn> : IDisposable
+    {
+      private List<IObserver<TIn>> _observers;
+      private readonly IObserver<TIn> _observer;
+
+      public Unsubscriber(List<IObserver<TIn>> observers, IObserver<TIn> observer)
+      {
+        _observers = observers;
+        _observer = observer;
+      }
+
+      public void Dispose()
+      {
+        lock (_observers)
+        {
+          if (_observer != null && _observers.Contains(_observer))
+            _observers.Remove(_observer);
+        }
+      }
+    }
+  }
+}

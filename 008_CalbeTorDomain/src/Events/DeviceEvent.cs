@@ -1,0 +1,10 @@
+namespace CalbeTor.Domain.Events
+{
+    public class DeviceEvent : InstanceEvent
+    {
+        public DeviceEvent(string instanceName)
+           :base(instanceName)
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CalbeTor.Domain
+{
+    public interface ILogFactory
+    {
+        ILogger Create(string name);
+        ILogger Create<T>();
+    }
+}

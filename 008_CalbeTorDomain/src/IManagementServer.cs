@@ -1,0 +1,9 @@
+namespace CalbeTor.Domain
+{
+    public interface IManagementServer
+    {
+        void Start(CalbeTorService service);
+        void Stop();
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace CalbeTor.Domain
+{
+    public interface IPackageSettingsStore
+    {
+        string GetSettings(string instanceName);
+        void StoreSettings(string instanceName, string jsonObject);
+        int SetSettingProperty(string instanceNAme, string propertyPath, object value);
+    }
+}

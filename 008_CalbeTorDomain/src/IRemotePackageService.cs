@@ -1,0 +1,11 @@
+namespace CalbeTor.Domain
+{
+    public interface IRemotePackageService
+    {
+        RemotePackage[] GetAvaialbePackages();
+
+        byte[] DownloadPackage(string name, string version);
+
+        CalbeTor.Package.PackageInfo UnpackPackage(string name, byte[] data);
+    }
+}
