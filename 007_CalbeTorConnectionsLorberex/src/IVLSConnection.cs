@@ -65,7 +65,7 @@ namespace CalbeTor.Connections.Lorberex
         public override void Open() {
             // Validated before any call to the client so that a bad configuration fails without
             // touching the control.
-            if(string.IsNullOrEmpty(_builder.FileDirectory) || !Directory.Exists(_builder.FileDirectory)) {
+            if(string.IsNullOrEmpty(_builder.FileDirectory) || !System.IO.Directory.Exists(_builder.FileDirectory)) {
                 throw new ValidationException("FileDir is invalid or missing");
             }
             if(_builder.HailingInterval <= 0) {

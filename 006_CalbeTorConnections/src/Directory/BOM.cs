@@ -54,16 +54,15 @@ namespace CalbeTor.Connections.Directory
                 return UTF8.Length;
             }
 
-            if (IsMatch(data, UTF16BigEndian) || IsMatch(data, UTF16LittleEndian))
-            {
-                return UTF16BigEndian.Length;
-            }
-
-            // These checks run after UTF-16, so FF FE 00 00 already matches UTF-16LE and returns
-            // 2; the UTF-32LE branch is never reached for that prefix.
+            // UTF-32 is checked first: FF FE 00 00 also starts with the UTF-16LE mark.
             if (IsMatch(data, UTF32BigEndian) || IsMatch(data, UTF32LittleEndian))
             {
                 return UTF32BigEndian.Length;
+            }
+
+            if (IsMatch(data, UTF16BigEndian) || IsMatch(data, UTF16LittleEndian))
+            {
+                return UTF16BigEndian.Length;
             }
 
             return 0;
