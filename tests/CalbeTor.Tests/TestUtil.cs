@@ -53,3 +53,22 @@ namespace CalbeTor.Tests
         }
     }
 }
+
+namespace CalbeTor.Tests
+{
+    internal static class ExamplePackage
+    {
+        public static string Zip(string version = "1.0.0") =>
+            System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "store", $"ExampleDevice_{version}.zip");
+
+        /// <summary>
+        /// The example package unpacked into a new folder, as an install does.
+        /// </summary>
+        public static string Unpacked()
+        {
+            var dir = TestUtil.NewTempDir();
+            System.IO.Compression.ZipFile.ExtractToDirectory(Zip(), dir);
+            return dir;
+        }
+    }
+}
