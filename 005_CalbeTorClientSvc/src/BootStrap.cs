@@ -19,7 +19,9 @@ namespace CalbeTor.Client.Svc {
             var container = new Container(x => x.AddRegistry<ContainerRegistry>());
             var logger = container.GetInstance<ILogger>();
 
-            if (Environment.UserInteractive)
+            // Mono always reports a non-interactive session, so a switch on the command line also
+            // selects the interactive branch; mono-service starts the program without one.
+            if (Environment.UserInteractive || args.Length > 0)
             {
                 logger.Information("Starting user interactive");
 

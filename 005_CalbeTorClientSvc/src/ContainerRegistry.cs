@@ -92,8 +92,8 @@ namespace CalbeTor.Client.Svc
                 }
                 else
                 {
-                    For<IPackageStore>().Use<LiteDBPackageStore>().Singleton().Ctor<string>("filename").Is(settings.PackageStoreFilename);
-                    For<IPackageSettingsStore>().Use<LiteDBSettingsStore>().Singleton().Ctor<string>("filename").Is(settings.PackageStoreFilename);
+                    For<IPackageStore>().Use<LiteDBPackageStore>().Singleton().Ctor<string>("dbFile").Is(settings.PackageStoreFilename);
+                    For<IPackageSettingsStore>().Use<LiteDBSettingsStore>().Singleton().Ctor<string>("dbFile").Is(settings.PackageStoreFilename);
                 }
                 
             }

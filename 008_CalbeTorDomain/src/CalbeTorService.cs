@@ -679,6 +679,8 @@ namespace CalbeTor.Domain
         private void OnMaxQueueTimeExceeded(string arg1, PackageQueueItem arg2)
         {
             _logger.Error("Max Queue time exceeded in queue {name} of item {type}", arg1, arg2.Data.GetType().ToString());
+            if (arg2.Data is LabDeviceOrder order) OnDeviceOrderFailed(order);
+            if (arg2.Data is LabDeviceResult result) OnDeviceResultFailed(result);
         }
         #endregion
 

@@ -79,7 +79,9 @@ namespace CalbeTor.Domain
                return newEntity;
            }catch(Exception ex)
            {
-                tempLocation?.MoveTo(dir.FullName);
+                // dir now names the temporary folder: the old version goes back to the install dir.
+                if (tempLocation != null && Directory.Exists(entity.InstallDir)) Directory.Delete(entity.InstallDir, true);
+                tempLocation?.MoveTo(entity.InstallDir);
                this._logger.Error(ex, "Failed to upgrade to new package");
                //Restore old package settings
                this._localStore.SetInstalled(entity.PackageID, entity.Version.ToString(), entity.InstanceName,
@@ -123,6 +125,7 @@ namespace CalbeTor.Domain
        {
             this._remoteUpdateIntervalMin = remoteUpdateIntervalMin;
             this._includePreReleas = includePrerealse;
+            if (remoteUpdateIntervalMin < 0) return;
             _remoteSyncTimer.Change(10, Timeout.Infinite);
        }
 
@@ -192,7 +195,7 @@ namespace CalbeTor.Domain
                 this._logger.Error(ex, "Failed to SynchroinzeWithRemote");
            }finally
            {
-               _remoteSyncTimer.Change(60000 * this._remoteUpdateIntervalMin, Timeout.Infinite);
+               if (this._remoteUpdateIntervalMin >= 0) _remoteSyncTimer.Change(60000 * this._remoteUpdateIntervalMin, Timeout.Infinite);
            }
        }
 

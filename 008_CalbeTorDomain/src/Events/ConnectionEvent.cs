@@ -1,11 +1,20 @@
+using System;
+
 namespace CalbeTor.Domain.Events
 {
-    public class ConnectionEvent : InstanceEvent
+    public abstract class ConnectionEvent : InstanceEvent
     {
-        public ConnectionEvent(string instanceName, bool connected)
+        public bool HasConnected { get; internal set; }
+
+        protected ConnectionEvent(string instanceName, bool connected)
             :base(instanceName)
         {
+            // A null name is rejected here, so every event carries a non-null name; an empty
+            // string still passes.
+            if(instanceName == null) { throw new ArgumentNullException("instanceName"); }
+
             this.Connected = connected;
+            this.HasConnected = connected;
         }
 
         public bool Connected {get;}

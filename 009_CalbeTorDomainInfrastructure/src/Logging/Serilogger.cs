@@ -1,6 +1,7 @@
+using Serilog;
+
 namespace CalbeTor.Domain.Infrastructure.Logging
 {
-    using Serilog;
     using System;
 
     public class Serilogger : ILogger

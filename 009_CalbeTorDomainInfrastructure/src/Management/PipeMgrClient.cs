@@ -11,12 +11,16 @@ namespace CalbeTor.Domain.Infrastructure.Management
     using CalbeTor.Communication.Serialization;
     using CalbeTor.Package;
     using CalbeTor.Package.Observables;
-    using CalbeTor.Package.Services;
     using CalbeTor.Domain.Infrastructure.Logging;
 
     public class PipeMgrClient : GenericServiceClient<IServiceEvent>, IManagementClient
     {
         public event EventHandler Disconnected;
+
+        public PipeMgrClient(string pipeName)
+            : base(pipeName)
+        {
+        }
 
         public bool GetAvailablePackages(Action<PackageInformation[]> onResult)
         {

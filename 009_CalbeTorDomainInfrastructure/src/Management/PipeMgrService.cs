@@ -6,9 +6,7 @@ namespace CalbeTor.Domain.Infrastructure.Management
     using CalbeTor.Communication.IPC.Objects;
     using CalbeTor.Communication.Serialization;
     using CalbeTor.Package;
-    using CalbeTor.Package.Extensions;
     using CalbeTor.Package.Observables;
-    using CalbeTor.Package.Services;
     using static CalbeTor.Package.Observables.ObservableExtensions;
     using System;
     using System.Collections.Generic;

@@ -21,14 +21,15 @@ namespace CalbeTor.Domain.Infrastructure.Package.LiteDBStore
 
         public LiteDBPackageStore(string dbFile, ILogFactory logFactory = null)
         {
-            _dbFile = dbFile;
+            // Shared, so the service's threads can open the file at the same time.
+            _dbFile = $"Filename={dbFile};Connection=shared";
             _serializer = new NewtonSerializer();
             _logger = logFactory?.Create<LiteDBPackageStore>() ?? new NoOpLogger();
         }
 
         public int Delete(string packageId, string packageVersion)
         {
-            return PkgAvailable(y => y.Delete(x=>x.PackageId == packageId && x.Version == packageVersion));
+            return PkgAvailable(y => y.DeleteMany(x=>x.PackageId == packageId && x.Version == packageVersion));
         }
 
         public bool Exists(string packageId, string version)
@@ -116,10 +117,10 @@ namespace CalbeTor.Domain.Infrastructure.Package.LiteDBStore
 
         public void SetUninstalled(string instanceName)
         {
-            PkgInstalled(x => x.Delete(y => y.InstanceName == instanceName));
+            PkgInstalled(x => x.DeleteMany(y => y.InstanceName == instanceName));
         }
 
-        private T PkgAvailable<T>(Func<LiteCollection<PackageInfoEntity>, T> action)
+        private T PkgAvailable<T>(Func<ILiteCollection<PackageInfoEntity>, T> action)
         {
             using (var db = new LiteDatabase(_dbFile))
             {
@@ -128,7 +129,7 @@ namespace CalbeTor.Domain.Infrastructure.Package.LiteDBStore
             }
         }
 
-        private T PkgInstalled<T>(Func<LiteCollection<PackageInstEntity>, T> action)
+        private T PkgInstalled<T>(Func<ILiteCollection<PackageInstEntity>, T> action)
         {
             using (var db = new LiteDatabase(_dbFile))
             {

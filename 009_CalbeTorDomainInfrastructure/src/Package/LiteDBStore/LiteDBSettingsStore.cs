@@ -11,7 +11,8 @@ namespace CalbeTor.Domain.Infrastructure.Package.LiteDBStore
 
         public LiteDBSettingsStore(string dbFile)
         {
-            _dbFile = dbFile;
+            // Shared, so the service's threads can open the file at the same time.
+            _dbFile = $"Filename={dbFile};Connection=shared";
         }
 
         public string GetSettings(string instanceName)

@@ -1,0 +1,8 @@
+namespace CalbeTor.Domain
+{
+    public enum ApiErrors
+    {
+        Success = ReturnCodes.SUCCESS,
+        SaveSettingFailed = ReturnCodes.SETTINGS_INVALID_PATH,
+    }
+}
