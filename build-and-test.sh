@@ -3,9 +3,11 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build CalbeTor.slnx -nologo -v q
-runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+# The runner runs from the tests' own folder without an extra application domain: Mono can hang
+# unloading a domain whose timer thread is busy.
+cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/* bin/CalbeTor.Tests/
 set +e
-mono "$runner" bin/CalbeTor.Tests/CalbeTor.Tests.dll -parallel none "$@" | tee bin/test-output.txt
+mono bin/CalbeTor.Tests/xunit.console.exe bin/CalbeTor.Tests/CalbeTor.Tests.dll -noappdomain -parallel none "$@" | tee bin/test-output.txt
 rc=${PIPESTATUS[0]}
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' bin/test-output.txt |
   awk '{ printf "%d passed, %d failed, %d skipped\n", $1-$2-$3-$4, $2+$3, $4 }'

@@ -62,7 +62,7 @@ namespace CalbeTor.Communication
 
         private void Run()
         {
-            var nextRetry = DateTime.UtcNow + RetryInterval;
+            var nextRetry = DateTime.UtcNow;
             while (_running)
             {
                 _signal.WaitOne(_retries.Count > 0 ? RetryInterval : TimeSpan.FromMilliseconds(-1));
@@ -71,7 +71,11 @@ namespace CalbeTor.Communication
                 while (_running && TryDequeue(out item))
                 {
                     if (!Offer(_onItem, item))
+                    {
+                        if (_retries.Count == 0)
+                            nextRetry = DateTime.UtcNow + RetryInterval;
                         _retries.Add(Tuple.Create(item, DateTime.UtcNow));
+                    }
                 }
 
                 if (_running && _retries.Count > 0 && DateTime.UtcNow >= nextRetry)
@@ -95,10 +99,6 @@ namespace CalbeTor.Communication
                             _retries.Remove(retry);
                         }
                     }
-                    nextRetry = DateTime.UtcNow + RetryInterval;
-                }
-                else if (_retries.Count == 0)
-                {
                     nextRetry = DateTime.UtcNow + RetryInterval;
                 }
             }

@@ -63,7 +63,13 @@ namespace CalbeTor.Tests.Service
             public void Dispose()
             {
                 if (!_process.HasExited)
-                    _process.Kill();
+                {
+                    // Leaves any prompt and quits, so the service releases its pipes.
+                    _process.StandardInput.Write("\nq");
+                    _process.StandardInput.Flush();
+                    if (!_process.WaitForExit(10000))
+                        _process.Kill();
+                }
             }
         }
 
