@@ -9,7 +9,6 @@ using CalbeTor.Communication.IPC.Objects;
 using CalbeTor.Communication.LabDevice;
 using CalbeTor.Communication.Serialization;
 using CalbeTor.Package;
-using CalbeTor.Package.Observables;
 using Xunit;
 
 namespace CalbeTor.Tests.Communication
@@ -56,7 +55,7 @@ namespace CalbeTor.Tests.Communication
             server.Start();
             var client = new LabDevicePackageHandler("dev1", "CalbeTor.Test.PackagePipe");
             var atClient = new ConcurrentQueue<object>();
-            client.Subscribe(atClient.Enqueue, null);
+            client.Subscribe(atClient.Enqueue);
             try
             {
                 client.Connect();

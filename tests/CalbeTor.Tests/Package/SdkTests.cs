@@ -37,7 +37,7 @@ namespace CalbeTor.Tests.Package
             var sent = new List<byte[]>();
             var chain = source.AsSendable(sent.Add).Bind(new Lines()).Bind(new Upper());
             var got = new List<string>();
-            using (chain.Subscribe(got.Add, null))
+            using (chain.Subscribe(new AnonymousObserver<string>(got.Add, null, null)))
             {
                 source.Push(System.Text.Encoding.ASCII.GetBytes("glu"));
                 chain.Send(new byte[] { 7 });

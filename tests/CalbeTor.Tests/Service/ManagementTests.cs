@@ -5,7 +5,6 @@ using CalbeTor.Domain;
 using CalbeTor.Domain.Events;
 using CalbeTor.Domain.Infrastructure.Management;
 using CalbeTor.Domain.Internal;
-using CalbeTor.Package.Observables;
 using Xunit;
 
 namespace CalbeTor.Tests.Service
@@ -30,7 +29,7 @@ namespace CalbeTor.Tests.Service
                 var client = new PipeMgrClient("Calbetor.AdminServer");
                 Assert.True(client.Connect(5000));
                 var events = new ConcurrentQueue<IServiceEvent>();
-                client.Subscribe(events.Enqueue, null);
+                client.Subscribe(events.Enqueue);
                 var lost = false;
                 client.Disconnected += (s, e) => lost = true;
 

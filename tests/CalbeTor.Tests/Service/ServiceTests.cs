@@ -8,7 +8,6 @@ using CalbeTor.Domain;
 using CalbeTor.Domain.Events;
 using CalbeTor.Domain.Internal;
 using CalbeTor.Package;
-using CalbeTor.Package.Observables;
 using Xunit;
 
 namespace CalbeTor.Tests.Service
@@ -21,7 +20,7 @@ namespace CalbeTor.Tests.Service
         private static LabDevicePackageHandler Provider(ConcurrentQueue<object> received)
         {
             var provider = new LabDevicePackageHandler("prov1", LabDevicePackageHandler.LabProviderPipe);
-            provider.Subscribe(received.Enqueue, null);
+            provider.Subscribe(received.Enqueue);
             provider.Connect();
             return provider;
         }
@@ -81,7 +80,7 @@ namespace CalbeTor.Tests.Service
                 run.Service.InstallPackage("dev1", "ExampleDevice", "1.0.0");
                 Assert.True(TestUtil.WaitFor(() => run.Instance("dev1").DeviceConnected));
                 var events = new ConcurrentQueue<IServiceEvent>();
-                run.Service.ServiceEvents.Subscribe(events.Enqueue, null);
+                run.Service.ServiceEvents.Subscribe(events.Enqueue);
 
                 // The package's own pipe, as its code would use it.
                 var device = new LabDevicePackageHandler("dev1");
