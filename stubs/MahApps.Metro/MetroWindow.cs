@@ -15,6 +15,25 @@ namespace MahApps.Metro.Controls
             get => (FlyoutsControl)GetValue(FlyoutsProperty);
             set => SetValue(FlyoutsProperty, value);
         }
+
+        /// <summary>
+        /// Shows the flyouts at the left of the window's content.
+        /// </summary>
+        protected override void OnContentChanged(object oldContent, object newContent)
+        {
+            base.OnContentChanged(oldContent, newContent);
+            if (_wrapping || Flyouts == null || !(newContent is UIElement content))
+                return;
+            _wrapping = true;
+            Content = null;
+            var root = new DockPanel();
+            root.Children.Add(Flyouts);
+            root.Children.Add(content);
+            Content = root;
+            _wrapping = false;
+        }
+
+        private bool _wrapping;
     }
 
     public class FlyoutsControl : ItemsControl
@@ -25,7 +44,13 @@ namespace MahApps.Metro.Controls
     {
         public static readonly DependencyProperty IsOpenProperty =
             DependencyProperty.Register(nameof(IsOpen), typeof(bool), typeof(Flyout),
-                new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+                new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                    (d, e) => ((Flyout)d).Visibility = (bool)e.NewValue ? Visibility.Visible : Visibility.Collapsed));
+
+        public Flyout()
+        {
+            Visibility = Visibility.Collapsed;
+        }
 
         public bool IsOpen
         {

@@ -82,6 +82,15 @@ namespace MaterialDesignThemes.Wpf
         {
             lock (Hosts)
                 Hosts.Add(new WeakReference<DialogHost>(this));
+
+            // Its own content, with the dialog's content over it while open.
+            var dialog = new FrameworkElementFactory(typeof(ContentPresenter));
+            dialog.SetBinding(ContentPresenter.ContentProperty, new System.Windows.Data.Binding(nameof(DialogContent)) { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
+            dialog.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding(nameof(IsOpen)) { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent, Converter = new BooleanToVisibilityConverter() });
+            var grid = new FrameworkElementFactory(typeof(Grid));
+            grid.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            grid.AppendChild(dialog);
+            Template = new ControlTemplate(typeof(DialogHost)) { VisualTree = grid };
         }
 
         public object Identifier
