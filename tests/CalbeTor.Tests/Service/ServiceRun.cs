@@ -23,7 +23,7 @@ namespace CalbeTor.Tests.Service
             Directory.CreateDirectory(Store);
             foreach (var version in versions.DefaultIfEmpty("1.0.0"))
                 File.Copy(ExamplePackage.Zip(), Path.Combine(Store, $"ExampleDevice_{version}.zip"));
-            WriteSettings(Work, settings ?? $"\"RemotePackageStoreUrl\": \"{Store}\"");
+            WriteSettings(Work, $"\"RemotePackageStoreUrl\": \"{Store}\"" + (settings == null ? "" : ", " + settings));
             Service = new Container(x => x.AddRegistry<ContainerRegistry>()).GetInstance<CalbeTorService>();
             try
             {

@@ -28,7 +28,7 @@ namespace CalbeTor.Tests.Service
         [Fact]
         public void Installed_device_answers_provider_orders_through_the_service()
         {
-            using (var run = new ServiceRun())
+            using (var run = new ServiceRun("\"TraceInstances\": [\"DEV1\"]"))
             {
                 Assert.Equal(0, run.Service.InstallPackage("dev1", "ExampleDevice", "1.0.0"));
                 Assert.True(Directory.Exists(Path.Combine(run.Work, "Packages", "dev1")));
@@ -45,6 +45,7 @@ namespace CalbeTor.Tests.Service
                 Assert.True(TestUtil.WaitFor(() => run.Service.LastResults().Any(x => x.Header.OrderID == "o2")));
                 Assert.Equal(new[] { "o1", "o2" }, run.Service.LastOrders().Select(x => x.Header.OrderID));
                 Assert.Equal(2, received.OfType<LabDeviceResult>().Count());
+                Assert.Contains("[dev1][Trace] - Example device dev1 starting", File.ReadAllText(run.Log));
                 provider.Disconnect();
             }
         }
