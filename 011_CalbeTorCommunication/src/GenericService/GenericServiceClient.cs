@@ -53,11 +53,6 @@ namespace CalbeTor.Communication.GenericService
             }
         }
 
-        public void Disconnect()
-        {
-            _connection?.Close();
-        }
-
         /// <summary>
         /// False when not connected or the request could not be written; onReply gets the reply's
         /// JSON on the reading thread.

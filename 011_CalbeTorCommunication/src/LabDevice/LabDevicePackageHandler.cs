@@ -25,8 +25,6 @@ namespace CalbeTor.Communication.LabDevice
             _pipeName = pipeName;
         }
 
-        public bool IsConnected => _connection?.IsConnected ?? false;
-
         public void Connect(int timeoutMs = 5000)
         {
             var connection = PipeClient.Connect<object, object>(_pipeName, timeoutMs);

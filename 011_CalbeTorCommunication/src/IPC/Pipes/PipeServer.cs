@@ -18,9 +18,7 @@ namespace CalbeTor.Communication.IPC.Pipes
         private Thread _acceptThread;
         private volatile bool _running;
 
-        public event Action<PipeConnection<TRead, TWrite>> ClientConnected;
         public event Action<PipeConnection<TRead, TWrite>, TRead> ClientMessage;
-        public event Action<PipeConnection<TRead, TWrite>> ClientDisconnected;
         public event Action<Exception> Error;
 
         public PipeServer(string pipeName, PipeSecurity security = null)
@@ -120,13 +118,11 @@ namespace CalbeTor.Communication.IPC.Pipes
                     {
                         _connections.Remove(c);
                     }
-                    ClientDisconnected?.Invoke(c);
                 };
                 lock (_connections)
                 {
                     _connections.Add(connection);
                 }
-                ClientConnected?.Invoke(connection);
                 connection.Open();
             }
         }
