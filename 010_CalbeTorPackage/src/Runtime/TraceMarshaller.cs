@@ -58,6 +58,16 @@ namespace CalbeTor.Package.Runtime
             }
         }
 
+        /// <summary>
+        /// No lease, like the sandbox proxy: both ends live as long as the sandbox. With the default
+        /// lease an instance that traces nothing for a few minutes loses its link to the host, and
+        /// the lease timer runs inside the sandbox while it is unloaded.
+        /// </summary>
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         public void Dispose()
         {
             if (_listener != null)
