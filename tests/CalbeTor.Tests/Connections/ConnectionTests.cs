@@ -31,8 +31,8 @@ namespace CalbeTor.Tests.Connections
             Assert.True(TestUtil.WaitFor(() => { try { client.Open(); return true; } catch { return false; } }));
             try
             {
-                Assert.True(TestUtil.WaitFor(() => server.ConnectionCount == 1));
-                Assert.Equal(1, clientsChanged);
+                // The callback runs just after the client joins the list.
+                Assert.True(TestUtil.WaitFor(() => server.ConnectionCount == 1 && clientsChanged == 1));
 
                 client.Send(Encoding.ASCII.GetBytes("ORDER"));
                 Assert.True(TestUtil.WaitFor(() => atServer.Items.Any()));

@@ -33,8 +33,13 @@ namespace CalbeTor.Tests.Service
                     Assert.True(TestUtil.WaitFor(() => run.Service.GetAllowedAvailablePackages().Count() == 2));
                     File.Delete(Path.Combine(run.Store, "ExampleDevice_1.1.0.zip"));
                     File.Delete(Path.Combine(run.Store, "ExampleDevice_1.0.0.zip"));
-                    run.Service.PackageManager.StartSynchronizePackages(false, 15);
-                    Assert.True(TestUtil.WaitFor(() => run.Service.GetAllowedAvailablePackages().Count() == 1));
+                    // A synchronisation still running re-arms the timer at its end, so it is asked
+                    // for until one has run.
+                    Assert.True(TestUtil.WaitFor(() =>
+                    {
+                        run.Service.PackageManager.StartSynchronizePackages(false, 15);
+                        return run.Service.GetAllowedAvailablePackages().Count() == 1;
+                    }));
                     Assert.Equal("1.0.0", run.Service.GetAllowedAvailablePackages().Single().Version.ToString());
 
                     // The hub refuses the download now: the install fails, the service runs on.
