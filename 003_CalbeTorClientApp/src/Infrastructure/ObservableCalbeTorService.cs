@@ -120,6 +120,7 @@ namespace CalbeTor.Client.App.Infrastructure
 
         private void OnServiceEvent(IServiceEvent evt)
         {
+            _events.OnNext(evt);
             switch (evt)
             {
                 case PackageInstalledEvent installed:
@@ -156,7 +157,6 @@ namespace CalbeTor.Client.App.Infrastructure
                     _results.Add(result.Result);
                     break;
             }
-            _events.OnNext(evt);
         }
     }
 }

@@ -23,6 +23,12 @@ namespace CalbeTor.Tests.Client
                 service.ServiceConnectionChanged.Subscribe(connection.Enqueue);
                 var events = new ConcurrentQueue<IServiceEvent>();
                 service.ServiceEvents.Subscribe(events.Enqueue);
+                var listedWhenUninstalled = new ConcurrentQueue<bool>();
+                service.ServiceEvents.Subscribe(x =>
+                {
+                    if (x is PackageUninstalledEvent uninstalled)
+                        listedWhenUninstalled.Enqueue(service.InstalledPackages.Items.Any(y => y.InstanceName == uninstalled.InstanceName));
+                });
 
                 Assert.True(TestUtil.WaitFor(() => connection.Contains(true) && service.InstalledPackages.Count == 1 && service.AvailablePackages.Count == 1));
                 Assert.Equal("ExampleDevice", service.AvailablePackages.Items.Single().PackageID);
@@ -40,6 +46,7 @@ namespace CalbeTor.Tests.Client
 
                 Assert.Equal(0, service.UninstallInstance("dev2").Result);
                 Assert.True(TestUtil.WaitFor(() => service.InstalledPackages.Count == 1));
+                Assert.Equal(new[] { true }, listedWhenUninstalled);
 
                 run.Service.Stop();
                 Assert.True(TestUtil.WaitFor(() => connection.Last() == false));
