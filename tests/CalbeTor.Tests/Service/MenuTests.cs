@@ -122,15 +122,11 @@ namespace CalbeTor.Tests.Service
                  .Expect(Menu, "s").Expect("Instance: 'dev1' State: 'Running'")
                  .Expect(Menu, "d").Expect("Select Debug option:", "1\n").Expect("InstanceName", "dev1\n").Expect("OrderID", "ord-77\n").Expect("Successful");
                 // The device's result comes back after Debug returns: Results is asked until it lists it.
-                var tries = 0;
-                int from;
-                do
+                Assert.True(TestUtil.WaitFor(() =>
                 {
-                    Assert.True(tries++ < 50, "no result for ord-77");
-                    System.Threading.Thread.Sleep(200);
-                    from = p.Expect(Menu, "o").Output.Length;
-                    p.Expect("Select: ", "5\n").Expect("Successful");
-                } while (p.Output.IndexOf("OrderID: ord-77", from, StringComparison.Ordinal) < 0);
+                    var from = p.Expect(Menu, "o").Output.Length;
+                    return p.Expect("Select: ", "5\n").Expect("Successful").Output.IndexOf("OrderID: ord-77", from, StringComparison.Ordinal) >= 0;
+                }), "no result for ord-77");
                 p.Expect(Menu, "o").Expect("Select: ", "1\n").Expect("Select instance: ", "1\n").Expect("Successful")
                  .Expect(Menu, "o").Expect("Select: ", "2\n").Expect("Select instance: ", "1\n").Expect("Successful")
                  .Expect(Menu, "s").Expect("State: 'Stopped'")
