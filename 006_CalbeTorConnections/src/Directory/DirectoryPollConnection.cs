@@ -204,8 +204,14 @@ namespace CalbeTor.Connections.Directory
             }
             finally
             {
-                // Re-arm for the next poll unless Close has already nulled the timer.
-                _watchThread?.Change(_pollIntervalMs, -1);
+                // Re-arm for the next poll unless Close has already nulled or disposed the timer.
+                try
+                {
+                    _watchThread?.Change(_pollIntervalMs, -1);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
 

@@ -26,16 +26,26 @@ namespace CalbeTor.Connections.Internal
       }
     }
 
+    /// <summary>
+    /// Notifications go to a snapshot taken under the lock, so observers may subscribe or
+    /// unsubscribe from other threads or from inside their own callback.
+    /// </summary>
     protected virtual void OnNext(T item)
     {
-      foreach (var observer in _observers)
+      foreach (var observer in Snapshot())
         observer.OnNext(item);
     }
 
     protected virtual void OnError(Exception ex)
     {
-      foreach (var observer in _observers)
+      foreach (var observer in Snapshot())
         observer.OnError(ex);
+    }
+
+    private IObserver<T>[] Snapshot()
+    {
+      lock (_observers)
+        return _observers.ToArray();
     }
 
     /// <summary>
@@ -44,12 +54,13 @@ namespace CalbeTor.Connections.Internal
     /// </summary>
     protected virtual void OnEnd()
     {
-      foreach (var observer in _observers.ToArray())
+      foreach (var observer in Snapshot())
         if (_observers.Contains(observer))
           observer.OnCompleted();
 
       // Unsubscribers disposed after this find nothing to remove.
-      _observers.Clear();
+      lock (_observers)
+        _observers.Clear();
     }
 
     public virtual bool IsSubscribing(IObserver<T> observer)

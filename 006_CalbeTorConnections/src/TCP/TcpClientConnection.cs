@@ -140,6 +140,13 @@ namespace CalbeTor.Connections.TCP
 
             base.OnNext(data);
           }
+
+          // A zero-byte read means the peer closed the connection: it is reported as Poll does,
+          // and the read loop ends.
+          _pollThread?.Change(Timeout.Infinite, Timeout.Infinite);
+          _socket.Client.Close();
+          _pollFailedCallback?.Invoke();
+          return;
         }
       }
       catch (ThreadAbortException) { /* Used for entire duration of connection thread */}

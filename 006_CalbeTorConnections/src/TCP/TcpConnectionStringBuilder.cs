@@ -68,8 +68,9 @@ namespace CalbeTor.Connections.TCP
         throw new ConnectionUriException($"Scheme is not for TCP", connectionString);
 
       Host = uri.Host;
-      // Without a port in the string this is -1 for the TCP scheme.
-      Port = uri.Port;
+      // Without a port in the string Uri gives -1 for the TCP scheme, and the default stays.
+      if (uri.Port >= 0)
+        Port = uri.Port;
 
       var query = uri.DecodeQueryParams();
 

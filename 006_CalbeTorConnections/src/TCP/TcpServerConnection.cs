@@ -47,9 +47,13 @@ namespace CalbeTor.Connections.TCP
       _serverClosed = true;
 
       // Stopping unblocks AcceptTcpClient with an Interrupted SocketException, which ends
-      // ListenForClients.
-      if (_listener != null)
-        _listener.Stop();
+      // ListenForClients. Under the lock, a listener thread that has not bound yet sees the flag
+      // and starts no listener.
+      lock (_connectedClients)
+      {
+        if (_listener != null)
+          _listener.Stop();
+      }
 
       if (_listenThread != null)
       {
@@ -64,14 +68,15 @@ namespace CalbeTor.Connections.TCP
       try
       {
         // Closing each client ends its reader thread; those threads skip RemoveConnection because
-        // the list is cleared here.
-        foreach (TcpClient client in _connectedClients)
-        {
-          client.CloseAndDispose();
-        }
-
+        // the list is cleared here. The lock keeps a disconnecting client from changing the list
+        // while it is walked.
         lock (_connectedClients)
         {
+          foreach (TcpClient client in _connectedClients)
+          {
+            client.CloseAndDispose();
+          }
+
           _connectedClients.Clear();
         }
       }
@@ -128,8 +133,13 @@ namespace CalbeTor.Connections.TCP
     {
       try
       {
-        this._listener = new TcpListener(System.Net.IPAddress.Parse(IPAddress), Port);
-        this._listener.Start();
+        lock (_connectedClients)
+        {
+          if (_serverClosed)
+            return;
+          this._listener = new TcpListener(System.Net.IPAddress.Parse(IPAddress), Port);
+          this._listener.Start();
+        }
 
         while (true)
         {

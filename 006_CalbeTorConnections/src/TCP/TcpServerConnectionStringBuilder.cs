@@ -55,7 +55,9 @@ namespace CalbeTor.Connections.TCP
 
       // Stored in IPAddress's own text form.
       IPAddress = ipAddress.ToString();
-      Port = uri.Port;
+      // Without a port in the string Uri gives -1, and the default stays.
+      if (uri.Port >= 0)
+        Port = uri.Port;
     }
 
     /// <summary>

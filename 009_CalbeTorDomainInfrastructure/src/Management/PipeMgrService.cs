@@ -26,9 +26,10 @@ namespace CalbeTor.Domain.Infrastructure.Management
 
         static PipeSecurity CreateSecurity()
         {
+            // Managing packages changes what the service runs, so only administrators get the pipe.
             var ps = new PipeSecurity();
             ps.AddAccessRule(new PipeAccessRule(
-                new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                 PipeAccessRights.ReadWrite,
                 AccessControlType.Allow));
             ps.AddAccessRule(new PipeAccessRule(

@@ -17,30 +17,34 @@ namespace CalbeTor.Domain.Infrastructure.Package
 
         public byte[] DownloadPackage(string name, string version)
         {
-            var client = new HttpClient();
             // The name and version are appended to the URL as they are, without escaping.
-            var response = AsyncHelper.RunSync(() => client.GetAsync(_baseUrl + "/download/" + name + "/" + version));
-            if (response.IsSuccessStatusCode)
+            using (var client = new HttpClient())
+            using (var response = AsyncHelper.RunSync(() => client.GetAsync(_baseUrl + "/download/" + name + "/" + version)))
             {
-                // Returns null on any non-success status, the same as when no package was found,
-                // so callers cannot tell a missing package from a server error.
-                return AsyncHelper.RunSync(() => response.Content.ReadAsByteArrayAsync());
+                if (response.IsSuccessStatusCode)
+                {
+                    // Returns null on any non-success status, the same as when no package was found,
+                    // so callers cannot tell a missing package from a server error.
+                    return AsyncHelper.RunSync(() => response.Content.ReadAsByteArrayAsync());
+                }
+                _logger.Error("DownloadPackage returned non-success response code: {statusCode}", response.StatusCode);
+                return null;
             }
-            _logger.Error("DownloadPackage returned non-success response code: {statusCode}", response.StatusCode);
-            return null;
         }
 
         public RemotePackage[] GetAvaialbePackages()
         {
-            var client = new HttpClient();
-            var response = AsyncHelper.RunSync(() => client.GetAsync(_baseUrl ?? ""));
-            if (response.IsSuccessStatusCode)
+            using (var client = new HttpClient())
+            using (var response = AsyncHelper.RunSync(() => client.GetAsync(_baseUrl ?? "")))
             {
-                return JsonConvert.DeserializeObject<RemotePackage[]>(response.Content.ReadAsStringAsync().Result);
+                if (response.IsSuccessStatusCode)
+                {
+                    return JsonConvert.DeserializeObject<RemotePackage[]>(response.Content.ReadAsStringAsync().Result);
+                }
+                _logger.Error("GetAvaialbePackages returned non-success response code: {statusCode}", response.StatusCode);
+                // A failed request gives an empty list rather than an exception.
+                return new RemotePackage[0];
             }
-            _logger.Error("GetAvaialbePackages returned non-success response code: {statusCode}", response.StatusCode);
-            // A failed request gives an empty list rather than an exception.
-            return new RemotePackage[0];
         }
 
         public PackageInfo UnpackPackage(string name, byte[] data)

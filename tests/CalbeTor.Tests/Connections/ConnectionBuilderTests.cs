@@ -38,6 +38,9 @@ namespace CalbeTor.Tests.Connections
             Assert.Equal("analyser.local", c.Host);
             Assert.Equal(4001, c.Port);
             Assert.Equal(250, c.PollInterval);
+            // Without a port the default stays, and the string parses back.
+            Assert.Equal(0, ParsesBack<TcpConnectionStringBuilder>("TCP://analyser.local").Port);
+            Assert.Equal(0, new TcpServerConnectionStringBuilder("TCP.Server://127.0.0.1").Port);
 
             var s = ParsesBack<TcpServerConnectionStringBuilder>("TCP.Server://127.0.0.1:5000");
             Assert.Equal("127.0.0.1", s.IPAddress);

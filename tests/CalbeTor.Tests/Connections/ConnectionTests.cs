@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using CalbeTor.Connections;
 using CalbeTor.Connections.Directory;
 using CalbeTor.Connections.TCP;
@@ -42,6 +43,32 @@ namespace CalbeTor.Tests.Connections
                 Assert.True(TestUtil.WaitFor(() => atClient.Items.Any()));
                 Assert.Equal("RESULT", Encoding.ASCII.GetString(atClient.Items.Single()));
 
+                server.Dispose();
+                Assert.True(TestUtil.WaitFor(() => stateChanged));
+            }
+            finally
+            {
+                client.Dispose();
+                server.Dispose();
+            }
+        }
+
+        [Fact]
+        public void Tcp_server_closed_at_once_and_client_without_polling_sees_the_peer_close()
+        {
+            var port = TestUtil.FreePort();
+            var server = (TcpServerConnection)DeviceConnectionBuilder.Parse($"TCP.Server://127.0.0.1:{port}").CreateConnection();
+            // Closed before its listener thread has bound the port.
+            Assert.True(Task.Run(() => { server.Open(); server.Close(); }).Wait(5000));
+
+            server.Open();
+            var client = (TcpClientConnection)DeviceConnectionBuilder.Parse($"TCP://127.0.0.1:{port}?poll=0").CreateConnection();
+            var stateChanged = false;
+            client.RegisterStateChangedCallback(() => stateChanged = true);
+            Assert.True(TestUtil.WaitFor(() => { try { client.Open(); return true; } catch { return false; } }));
+            try
+            {
+                Assert.True(TestUtil.WaitFor(() => server.ConnectionCount == 1));
                 server.Dispose();
                 Assert.True(TestUtil.WaitFor(() => stateChanged));
             }
@@ -109,10 +136,16 @@ namespace CalbeTor.Tests.Connections
                 Assert.Same(conn, found);
                 var sink = new Collect<byte[]>();
                 conn.Subscribe(sink);
+                // An observer may unsubscribe inside its own callback.
+                IDisposable once = null;
+                var first = new Collect<byte[]> { Fail = d => { once.Dispose(); return false; } };
+                once = conn.Subscribe(first);
                 found.SetSendCallback(d => sent = d);
                 found.PushData(new byte[] { 1, 2 });
+                found.PushData(new byte[] { 4 });
                 conn.Send(new byte[] { 3 });
-                Assert.Equal(new byte[] { 1, 2 }, sink.Items.Single());
+                Assert.Equal(new byte[] { 1, 2 }, first.Items.Single());
+                Assert.Equal(new[] { new byte[] { 1, 2 }, new byte[] { 4 } }, sink.Items);
                 Assert.Equal(new byte[] { 3 }, sent);
             }
             Assert.Null(TestConnection.FindInstance("bench7"));

@@ -20,7 +20,6 @@ namespace CalbeTor.Client.App.Components.ConnectionWizard
 			// settings.
 			StopBits = new List<TextValue<StopBits>>
 			{
-				new TextValue<StopBits>("0", System.IO.Ports.StopBits.None),
 				new TextValue<StopBits>("1", System.IO.Ports.StopBits.One),
 				new TextValue<StopBits>("1,5", System.IO.Ports.StopBits.OnePointFive),
 				new TextValue<StopBits>("2",System.IO.Ports.StopBits.Two)
@@ -32,7 +31,7 @@ namespace CalbeTor.Client.App.Components.ConnectionWizard
 				new TextValue<Handshake>("XOn/XOff", Handshake.XOnXOff),
 			};
 			Parities = new List<Parity> { Parity.None, Parity.Even, Parity.Mark, Parity.Odd, Parity.Space };
-			DataBits = new List<int> { 5, 6, 7, 8, 9 };
+			DataBits = new List<int> { 5, 6, 7, 8 };
 		}
 
 		/// <summary>

@@ -68,12 +68,12 @@ namespace CalbeTor.Client.App.Components.Overview
 
 			// Only the error channel is acted on: a service error replaces the overlay with its
 			// message.
-			service.ServiceEvents.Subscribe(x =>
+			var eventsSub = service.ServiceEvents.Subscribe(x =>
 				{
 
 				}, OnServiceError);
 
-			_cleanup = new CompositeDisposable(devicesSub, providersSub, connSub);
+			_cleanup = new CompositeDisposable(devicesSub, providersSub, connSub, eventsSub);
 		}
 
 

@@ -211,6 +211,7 @@ namespace CalbeTor.Client.App.Components.Packages
                 // Lists every version except the installed one, ordered by parsed semantic version
                 // rather than text, so 1.10.0 comes before 1.9.0.
                 PackageVersions.AddOrInsertRange(current.Versions.Where(x => x != _instance.Version).OrderByDescending( x => SemVersion.Parse(x)).ToArray(), 0);
+                Notify(nameof(HasMultipleVersions));
 
             }
             // Index 0 is the newest listed version.
@@ -230,14 +231,25 @@ namespace CalbeTor.Client.App.Components.Packages
 
         private async Task OnCmdDeletePackage()
         {
-            var res = await ShowInlineDialog(new TwoButtonDlg("Uninstall Package", "Are you sure you want to uninstall the package?"));
-            if (!(bool)res) return;
-
-            // The tab is not closed here; that happens when the PackageUninstalledEvent arrives.
-            var result = await _service.UninstallInstance(_instance.InstanceName);
-            if (result == 0)
+            try
             {
-                _snack.Publish(SnackMessage.BuildOK("Uninstall Succefully"));
+                var res = await ShowInlineDialog(new TwoButtonDlg("Uninstall Package", "Are you sure you want to uninstall the package?"));
+                if (!(res is bool yes) || !yes) return;
+
+                // The tab is not closed here; that happens when the PackageUninstalledEvent arrives.
+                var result = await _service.UninstallInstance(_instance.InstanceName);
+                if (result == 0)
+                {
+                    _snack.Publish(SnackMessage.BuildOK("Uninstall Succefully"));
+                }
+                else
+                {
+                    _snack.Publish(SnackMessage.BuildFail($"Failed to uninstall package ({result})"));
+                }
+            }
+            catch (Exception ex)
+            {
+                _snack.Publish(SnackMessage.BuildFail(ex.Message));
             }
         }
 
@@ -307,7 +319,7 @@ namespace CalbeTor.Client.App.Components.Packages
                 if (!String.IsNullOrEmpty(data))
                 {
                     var settings = _serializer.Deserialize<PackageSettings>(data);
-                    if (data != null) connection = settings.ConnectionString;
+                    if (settings != null) connection = settings.ConnectionString;
                 }
 
                 var startPage = new SelectConnection(connection);
@@ -369,6 +381,7 @@ namespace CalbeTor.Client.App.Components.Packages
             }
             finally
             {
+                Mouse.OverrideCursor = null;
                 _usingPackage = false;
                 CommandManager.InvalidateRequerySuggested();
             }
@@ -483,6 +496,11 @@ namespace CalbeTor.Client.App.Components.Packages
                 // main thread. That reloads versions, image, state and text.
                 this._service.GetInstalledPackage(evt.InstanceName).ContinueWith(r =>
                {
+                    if (r.IsFaulted)
+                    {
+                        _snack.Publish(SnackMessage.BuildFail(r.Exception.GetBaseException().Message));
+                        return;
+                    }
                     this._scheduler.MainThread.Schedule(r.Result, delegate (IScheduler s, InstalledPackageInformation a) {
                         this.Initialize(a);
                         return Disposable.Empty;

@@ -88,6 +88,8 @@ namespace CalbeTor.Domain.Infrastructure.Package.FileStore
             catch (Exception e)
             {
                 _logger.Error(e, "Failed loading settings");
+                // Going on empty would overwrite the file at the next store.
+                throw;
             }
         }
     }

@@ -33,9 +33,8 @@ namespace CalbeTor.Domain.Infrastructure.Package.FileStore
         public bool Exists(string packageId, string version)
         {
             var desiredVer = SemVersion.Parse(version);
-            // The id match here ignores case, but Insert, Delete and GetInstalled match ids
-            // case-sensitively, so this can report true for an id that Delete will not remove.
-            return _packages.Any(x => string.Compare(x.PackageID, packageId, true) == 0
+            // Ids match case-sensitively, as in Insert, Delete and GetInstalled.
+            return _packages.Any(x => x.PackageID == packageId
                 && x.Version == desiredVer);
         }
 
@@ -174,10 +173,9 @@ namespace CalbeTor.Domain.Infrastructure.Package.FileStore
                     if (!string.IsNullOrEmpty(fileContent))
                     {
                         var storageFile = JsonConvert.DeserializeObject<StorageFile>(fileContent);
-                        // A file that lacks either array makes AddRange throw; the catch only logs
-                        // it, and the lists may then be partly filled.
-                        _packages.AddRange(storageFile.Packages);
-                        _packageInstances.AddRange(storageFile.PackageInstances);
+                        // A missing array counts as empty.
+                        _packages.AddRange(storageFile.Packages ?? new PackageEntity[0]);
+                        _packageInstances.AddRange(storageFile.PackageInstances ?? new PackageInstanceStorage[0]);
                     }
                 }
 
@@ -185,6 +183,8 @@ namespace CalbeTor.Domain.Infrastructure.Package.FileStore
             catch (Exception e)
             {
                 _logger.Error(e,"Failed to load package store");
+                // Going on with empty lists would overwrite the file at the next change.
+                throw;
             }
         }
 
