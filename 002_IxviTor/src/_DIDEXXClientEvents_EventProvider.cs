@@ -204,7 +204,20 @@ namespace IxviTor {
             m_ConnectionPointContainer = (IConnectionPointContainer)pObjectWithCP;
         }
 
+        /// <summary>
+        /// Unadvises every sink still subscribed and releases the connection point.
+        /// </summary>
         public void Dispose() {
+            lock(this) {
+                if (m_ConnectionPoint != null) {
+                    foreach (_DIDEXXClientEvents_SinkHelper eventSinkHelper in m_aEventSinkHelpers) {
+                        m_ConnectionPoint.Unadvise(eventSinkHelper.m_dwCookie);
+                    }
+                    Marshal.ReleaseComObject(m_ConnectionPoint);
+                    m_ConnectionPoint = null;
+                    m_aEventSinkHelpers = null;
+                }
+            }
             GC.SuppressFinalize(this);
         }
 

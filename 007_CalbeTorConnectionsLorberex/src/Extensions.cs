@@ -31,6 +31,7 @@ namespace CalbeTor.Connections.Lorberex
                 }
             }, null);
             waiter.WaitOne();
+            waiter.Dispose();
             if (exception != null)
             {
                 // Rethrowing this way replaces the original stack trace with this line.
@@ -64,6 +65,7 @@ namespace CalbeTor.Connections.Lorberex
                 }
             }, data);
             waiter.WaitOne();
+            waiter.Dispose();
             if (exception != null)
             {
                 throw exception;

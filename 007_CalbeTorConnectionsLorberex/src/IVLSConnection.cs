@@ -130,7 +130,7 @@ namespace CalbeTor.Connections.Lorberex
             // Negative return values are error codes, and the client's last error message
             // describes them.
             if(res < 0) {
-                throw new IVLSConnectionException(_client.GetLastErrorMessage(), res);
+                throw new IVLSConnectionException(_ocxContext.ExecuteSync(() => _client.GetLastErrorMessage()), res);
             }
         }
 
@@ -270,9 +270,10 @@ namespace CalbeTor.Connections.Lorberex
             base.OnDispose();
             if(_ocxThread != null) {
                 
-                // Ends the message loop started in Initialize so that the thread can exit. A
-                // thread that does not exit within 5 seconds is aborted.
-                Application.Exit();
+                // Ends the message loop started in Initialize, and only that one, on its own thread
+                // so that the thread can exit. A thread that does not exit within 5 seconds is
+                // aborted.
+                _ocxContext.Post(s => Application.ExitThread(), null);
                 if(!_ocxThread.Join(5000)) {
                     _ocxThread.Abort();
                 }

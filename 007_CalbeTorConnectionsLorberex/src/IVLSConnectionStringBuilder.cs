@@ -104,6 +104,7 @@ namespace CalbeTor.Connections.Lorberex
 
         private void SetDefaults()
         {
+            SoftwareID = null;
             ServerPort = 45500;
             UsingHailingServer = true;
             HailingInterval = 15000;

@@ -88,19 +88,22 @@ namespace CalbeTor.Domain
             
 
             // A failing instance is logged and skipped so the remaining ones are still stopped.
-            foreach (var createdInstance in _createdInstances)
+            lock (_createdInstances)
             {
-                try
+                foreach (var createdInstance in _createdInstances)
                 {
-                    _logger.Info("Stopping " + createdInstance.InstanceName);
-                    createdInstance.Stop();
+                    try
+                    {
+                        _logger.Info("Stopping " + createdInstance.InstanceName);
+                        createdInstance.Stop();
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error(ex, "Failed to stop instance");
+                    }
                 }
-                catch (Exception ex)
-                {
-                    _logger.Error(ex, "Failed to stop instance");
-                }
+                _createdInstances.Clear();
             }
-            _createdInstances.Clear();
             System.Threading.Thread.Sleep(10);
             _logger.Info("Stopping Device Server ....");
             _labDeviceServer.Stop();
@@ -129,7 +132,7 @@ namespace CalbeTor.Domain
 
             try
             {
-                if (_createdInstances.FirstOrDefault(x => x.InstanceName == instanceName) != null)
+                if (FindInstance(instanceName) != null)
                 {
                     return 22;
                 }
@@ -172,12 +175,12 @@ namespace CalbeTor.Domain
                 {
                     return 32;
                 }
-                var existing = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
+                var existing = FindInstance(instanceName);
 
                 if (existing != null)
                 {
                     existing.Stop();
-                    _createdInstances.Remove(existing);
+                    lock (_createdInstances) _createdInstances.Remove(existing);
                 }
 
                 if (!_packageManager.UninstallPackage(instanceName))
@@ -201,13 +204,14 @@ namespace CalbeTor.Domain
         /// </summary>
         public int UpdatePackage(string instanceName, string version)
         {
+            PackageInstance existing = null;
             try
             {
-                var existing = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
+                existing = FindInstance(instanceName);
                 if (existing != null)
                 {
                     existing.Stop();
-                    _createdInstances.Remove(existing);
+                    lock (_createdInstances) _createdInstances.Remove(existing);
                 }
 
                 var entity = _packageManager.GetInstalledPackages().FirstOrDefault(x => x.InstanceName == instanceName);
@@ -218,12 +222,12 @@ namespace CalbeTor.Domain
                 // though it stays stopped.
                 if (updated == null)
                 {
-                    if (existing != null) _createdInstances.Add(existing);
+                    if (existing != null) lock (_createdInstances) _createdInstances.Add(existing);
                     return 1;
                 }
 
                 existing = new PackageInstance(updated, _eventProvider, _logFactory);
-                _createdInstances.Add(existing);
+                lock (_createdInstances) _createdInstances.Add(existing);
                 string settingsJson = _packageSettingsStore.GetSettings(updated.InstanceName) ?? _packageManager.GetDefaultSettings(updated.PackageID);
                 // Unlike HandleStartInstance, tracing is always off here and the disabled list is
                 // not checked.
@@ -233,6 +237,8 @@ namespace CalbeTor.Domain
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed update package");
+                // As when no update was applied, the instance stays listed, though stopped.
+                lock (_createdInstances) if (existing != null && !_createdInstances.Contains(existing)) _createdInstances.Add(existing);
                 return 1;
             }
         }
@@ -240,7 +246,10 @@ namespace CalbeTor.Domain
         /// <summary>
         /// Lists only instances created in this process, not every package installed on disk.
         /// </summary>
-        public RunningInstanceSnapshot[] GetInstalledPackages() => _createdInstances.Select(x => RunningInstanceSnapshot.FromInstance(x)).ToArray();
+        public RunningInstanceSnapshot[] GetInstalledPackages()
+        {
+            lock (_createdInstances) return _createdInstances.Select(x => RunningInstanceSnapshot.FromInstance(x)).ToArray();
+        }
 
         public string GetInstanceSettings(string instanceName) => _packageSettingsStore.GetSettings(instanceName);
 
@@ -259,7 +268,7 @@ namespace CalbeTor.Domain
             _logger.Info("[{Instance}] Restarting...", instanceName);
             try
             {
-                var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
+                var instance = FindInstance(instanceName);
                 if (instance == null)
                     return 51;
 
@@ -284,7 +293,7 @@ namespace CalbeTor.Domain
             _logger.Info("[{Instance}] StartInstance...", instanceName);
             try
             {
-                var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
+                var instance = FindInstance(instanceName);
                 if (instance == null)
                     return 51;
 
@@ -311,7 +320,7 @@ namespace CalbeTor.Domain
             _logger.Info("[{Instance}] Stopping instance...", instanceName);
             try
             {
-                var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
+                var instance = FindInstance(instanceName);
                 if (instance == null)
                     return 51;
 
@@ -339,7 +348,7 @@ namespace CalbeTor.Domain
         /// </summary>
         public int ResetSettings(string instanceName)
         {
-            var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
+            var instance = FindInstance(instanceName);
             if (instance == null)
                 return 51;
             
@@ -473,6 +482,15 @@ namespace CalbeTor.Domain
 
         #region -- Private methods --
         /// <summary>
+        /// The list is read by the queue threads and changed by management calls, so every use of
+        /// it holds its lock.
+        /// </summary>
+        private PackageInstance FindInstance(string instanceName)
+        {
+            lock (_createdInstances) return _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
+        }
+
+        /// <summary>
         /// A disabled instance is still added to the list so it can be started later by name;
         /// exceptions are logged and never propagated, so one bad package does not stop the others.
         /// </summary>
@@ -483,7 +501,7 @@ namespace CalbeTor.Domain
                 var createdInstance = new PackageInstance(entity, _eventProvider, _logFactory);
                 string settingsJson = _packageSettingsStore.GetSettings(entity.InstanceName) ?? _packageManager.GetDefaultSettings(entity.PackageID);
 
-                _createdInstances.Add(createdInstance);
+                lock (_createdInstances) _createdInstances.Add(createdInstance);
 
                 if (ActiveSettings.IsPackageDisabled(entity.InstanceName))
                 {
@@ -532,7 +550,7 @@ namespace CalbeTor.Domain
                 else if (item.Data is StopPackageMessage stopMsg)
                 {
                     _logger.Info("[{Instance}] StopPackageMessage", item.InstanceName);
-                    var createdInstance = _createdInstances.FirstOrDefault(x => x.InstanceName == item.InstanceName);
+                    var createdInstance = FindInstance(item.InstanceName);
                     createdInstance?.StopError(stopMsg.Error);
                     return true;
                 }
@@ -583,7 +601,7 @@ namespace CalbeTor.Domain
                 else if (item.Data is StopPackageMessage stopMsg)
                 {
                     _logger.Info("[{Instance}] StopPackageMessage", item.InstanceName);
-                    var createdInstance = _createdInstances.FirstOrDefault(x => x.InstanceName == item.InstanceName);
+                    var createdInstance = FindInstance(item.InstanceName);
                     createdInstance?.StopError(stopMsg.Error);
                     return true;
                 }
@@ -635,7 +653,7 @@ namespace CalbeTor.Domain
         /// </summary>
         private void OnPackageEvent(string instanceName, EventMessage msg)
         {
-            var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
+            var instance = FindInstance(instanceName);
             if (msg.EventID == "Device.Connected") instance?.SetDeviceConnected(true);
             if (msg.EventID == "Device.Disconnected") instance?.SetDeviceConnected(false);
             if (msg.EventID == "Package.Connected") instance?.SetConnected(true);

@@ -100,15 +100,15 @@ namespace CalbeTor.Domain
         {
             this._logger.Info("[{Instance}] stopped due to error: {message}", this._package.InstanceName, error);
             this._lastFailedStateMessage = error;
-            this.ChangeState(PackageState.Failed);
+            this.ChangeState(PackageState.Failed, error);
         }
 
         public void SetConnected(bool connected)
         {
             if (!connected)
             {
-                this.ChangeState(PackageState.Failed);
                 this._lastFailedStateMessage = "Package Disconnected from server";
+                this.ChangeState(PackageState.Failed, this._lastFailedStateMessage);
             }
             this._eventPublisher?.Publish(new PackageConnectionEvent(this.InstanceName, connected));
         }
@@ -121,7 +121,9 @@ namespace CalbeTor.Domain
         
         private void ChangeState(PackageState state, string failMessage = null)
         {
-            if (this.State == state) return;
+            // The same state again changes nothing, unless a sandbox is left to end: a start that
+            // fails while already Failed still ends its new sandbox and reports the failure.
+            if (this.State == state && (this._sandbox == null || state == PackageState.Running)) return;
             this._logger.Info("[{Instance}] Changinging state from {old} to {new}", this._package.InstanceName, this.State, state);
             this.State = state;
 

@@ -129,9 +129,16 @@ namespace CalbeTor.Domain
             _remoteSyncTimer.Change(10, Timeout.Infinite);
        }
 
+       /// <summary>
+       /// A synchronisation still running does not re-arm the timer after this; Start arms it again.
+       /// </summary>
        public void StopSynchroinzePackages()
        {
-            _remoteSyncTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            lock (_remoteSyncTimer)
+            {
+                this._remoteUpdateIntervalMin = -1;
+                _remoteSyncTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            }
        }
 
        private void SynchroinzeWithRemote()
@@ -195,7 +202,8 @@ namespace CalbeTor.Domain
                 this._logger.Error(ex, "Failed to SynchroinzeWithRemote");
            }finally
            {
-               if (this._remoteUpdateIntervalMin >= 0) _remoteSyncTimer.Change(60000 * this._remoteUpdateIntervalMin, Timeout.Infinite);
+               lock (_remoteSyncTimer)
+                   if (this._remoteUpdateIntervalMin >= 0) _remoteSyncTimer.Change(60000 * this._remoteUpdateIntervalMin, Timeout.Infinite);
            }
        }
 

@@ -40,22 +40,28 @@ namespace CalbeTor.Domain
             var dir = new DirectoryInfo(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             dir.Create();
             PackageInfo result;
-            using (var mem = new MemoryStream(zipFile))
-            {
-                ZipFileExtensions.ExtractToDirectory(new ZipArchive(mem), dir.FullName);
-            }
-            result = null;
-            using (var domain = new ComposableDomain<IPackageInfo>(dir.FullName, true))
-            {
-                result = domain.RemoteFunc<PackageInfo>(instance => instance.GetPackageInfo);
-            }
-
             try
             {
-                dir.Delete(true);
+                using (var mem = new MemoryStream(zipFile))
+                {
+                    ZipFileExtensions.ExtractToDirectory(new ZipArchive(mem), dir.FullName);
+                }
+                result = null;
+                using (var domain = new ComposableDomain<IPackageInfo>(dir.FullName, true))
+                {
+                    result = domain.RemoteFunc<PackageInfo>(instance => instance.GetPackageInfo);
+                }
             }
-            catch
+            finally
             {
+                // The extracted files go whether or not the package could be read.
+                try
+                {
+                    dir.Delete(true);
+                }
+                catch
+                {
+                }
             }
 
             return result;

@@ -57,9 +57,8 @@ namespace CalbeTor.Client.Svc.CommandLine
                 if(m)
                 {
                     matched = true;
-                    // Any matched option, even one without RequiresArgument, takes a following
-                    // non-dash argument as its value, and that argument is skipped. With "c i",
-                    // "i" becomes c's value and is not parsed as a switch.
+                    // An option with RequiresArgument takes the following argument as its value,
+                    // and that argument is skipped. With "c d a;b", "d" is parsed as a switch.
                     if (o.Value == nextArg)
                         nextArgWAsValue = true;
                 }                
@@ -140,8 +139,8 @@ namespace CalbeTor.Client.Svc.CommandLine
                     }
                 }
                 
-                // Possibly. If nextArg is another switch then it maybe should not be used as an value.
-                if(!nextArg.StartsWith("-") && !nextArg.StartsWith("--"))
+                // A switch without an argument leaves the next word to be parsed as a switch.
+                if(o.RequiresArg)
                 {
                     o.Value = nextArg;
                 }

@@ -11,7 +11,8 @@ namespace CalbeTor.Package.Protocols
     {
         protected abstract void OnData(TIn data);
         
-        bool _isSubscribing;
+        int _subscribers;
+        IDisposable _upstreamSubscription;
         ISendObservable<TIn> _upstream;
 
         public ProtocolBinder<TIn, TOut> Bind(ISendObservable<TIn> upstream)
@@ -29,22 +30,35 @@ namespace CalbeTor.Package.Protocols
         {
             var couple = base.Subscribe(observer);
 
-            // The upstream is subscribed only once, for the first subscriber. Its subscription is
-            // disposed together with that first handle, while later handles detach only their own
-            // observer.
-            if (!_isSubscribing)
+            // The upstream is subscribed once, for the first subscriber, and released when the
+            // last handle is disposed; each handle detaches its own observer.
+            if (_subscribers++ == 0)
             {
-                var subscriptionDisposable = _upstream.Subscribe(
+                _upstreamSubscription = _upstream.Subscribe(
                     OnData,
                     base.ProvideError
                 );
-                _isSubscribing = true;
-                return new CompositeDisposable(
-                    couple,
-                    subscriptionDisposable
-                );
             }
-            return couple;
+            return new CompositeDisposable(
+                couple,
+                new Release(this)
+            );
+        }
+
+        private class Release : IDisposable
+        {
+            private readonly ProtocolBinder<TIn, TOut> _binder;
+
+            public Release(ProtocolBinder<TIn, TOut> binder)
+            {
+                _binder = binder;
+            }
+
+            public void Dispose()
+            {
+                if (--_binder._subscribers == 0)
+                    _binder._upstreamSubscription.Dispose();
+            }
         }
     }
 }

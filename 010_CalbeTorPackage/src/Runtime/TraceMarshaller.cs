@@ -32,8 +32,10 @@ namespace CalbeTor.Package.Runtime
                 type.Assembly.FullName,
                 type.FullName);
             // Register runs on the sandbox instance, so the listener joins the sandbox's
-            // Trace.Listeners and _proxy there refers back to this host instance.
+            // Trace.Listeners and _proxy there refers back to this host instance. Here _proxy is
+            // the sandbox instance, so Dispose removes that listener.
             proxyTrace.Register(this);
+            _proxy = proxyTrace;
         }
 
         private void Register(TraceMarshaller proxyTrace)
@@ -78,8 +80,10 @@ namespace CalbeTor.Package.Runtime
             }
             if (_proxy != null)
             {
-                _proxy.Dispose();
+                // Cleared before the call, since the other end disposes this one in turn.
+                var proxy = _proxy;
                 _proxy = null;
+                proxy.Dispose();
             }
         }
     }

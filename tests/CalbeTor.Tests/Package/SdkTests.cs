@@ -45,6 +45,30 @@ namespace CalbeTor.Tests.Package
             source.Push(System.Text.Encoding.ASCII.GetBytes("late"));
             Assert.Equal(new[] { "GLU" }, got);
             Assert.Equal(new byte[] { 7 }, sent.Single());
+
+            // The chain keeps its upstream while any subscriber is left.
+            var first = chain.Subscribe(new AnonymousObserver<string>(x => { }, null, null));
+            var second = chain.Subscribe(new AnonymousObserver<string>(got.Add, null, null));
+            first.Dispose();
+            source.Push(System.Text.Encoding.ASCII.GetBytes("mcn"));
+            second.Dispose();
+            Assert.Equal(new[] { "GLU", "MCN" }, got);
+        }
+
+        private static void TraceInDomain() => Trace.WriteLine("in sandbox");
+
+        [Fact]
+        public void Disposed_trace_marshaller_no_longer_hears_the_sandbox()
+        {
+            var domain = AppDomain.CreateDomain("trace1", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            var traces = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            var tracer = new TraceMarshaller(traces.Enqueue);
+            tracer.StartListening(domain);
+            domain.DoCallBack(TraceInDomain);
+            tracer.Dispose();
+            domain.DoCallBack(TraceInDomain);
+            AppDomain.Unload(domain);
+            Assert.Single(traces, x => x.Contains("in sandbox"));
         }
 
         [Fact]
