@@ -88,22 +88,19 @@ namespace CalbeTor.Domain
             
 
             // A failing instance is logged and skipped so the remaining ones are still stopped.
-            lock (_createdInstances)
+            foreach (var createdInstance in _createdInstances)
             {
-                foreach (var createdInstance in _createdInstances)
+                try
                 {
-                    try
-                    {
-                        _logger.Info("Stopping " + createdInstance.InstanceName);
-                        createdInstance.Stop();
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.Error(ex, "Failed to stop instance");
-                    }
+                    _logger.Info("Stopping " + createdInstance.InstanceName);
+                    createdInstance.Stop();
                 }
-                _createdInstances.Clear();
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, "Failed to stop instance");
+                }
             }
+            _createdInstances.Clear();
             System.Threading.Thread.Sleep(10);
             _logger.Info("Stopping Device Server ....");
             _labDeviceServer.Stop();
@@ -132,7 +129,7 @@ namespace CalbeTor.Domain
 
             try
             {
-                if (FindInstance(instanceName) != null)
+                if (_createdInstances.FirstOrDefault(x => x.InstanceName == instanceName) != null)
                 {
                     return 22;
                 }
@@ -175,12 +172,12 @@ namespace CalbeTor.Domain
                 {
                     return 32;
                 }
-                var existing = FindInstance(instanceName);
+                var existing = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
 
                 if (existing != null)
                 {
                     existing.Stop();
-                    lock (_createdInstances) _createdInstances.Remove(existing);
+                    _createdInstances.Remove(existing);
                 }
 
                 if (!_packageManager.UninstallPackage(instanceName))
@@ -207,11 +204,11 @@ namespace CalbeTor.Domain
             PackageInstance existing = null;
             try
             {
-                existing = FindInstance(instanceName);
+                existing = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
                 if (existing != null)
                 {
                     existing.Stop();
-                    lock (_createdInstances) _createdInstances.Remove(existing);
+                    _createdInstances.Remove(existing);
                 }
 
                 var entity = _packageManager.GetInstalledPackages().FirstOrDefault(x => x.InstanceName == instanceName);
@@ -222,12 +219,12 @@ namespace CalbeTor.Domain
                 // though it stays stopped.
                 if (updated == null)
                 {
-                    if (existing != null) lock (_createdInstances) _createdInstances.Add(existing);
+                    if (existing != null) _createdInstances.Add(existing);
                     return 1;
                 }
 
                 existing = new PackageInstance(updated, _eventProvider, _logFactory);
-                lock (_createdInstances) _createdInstances.Add(existing);
+                _createdInstances.Add(existing);
                 string settingsJson = _packageSettingsStore.GetSettings(updated.InstanceName) ?? _packageManager.GetDefaultSettings(updated.PackageID);
                 // Unlike HandleStartInstance, tracing is always off here and the disabled list is
                 // not checked.
@@ -238,7 +235,7 @@ namespace CalbeTor.Domain
             {
                 _logger.Error(ex, "Failed update package");
                 // As when no update was applied, the instance stays listed, though stopped.
-                lock (_createdInstances) if (existing != null && !_createdInstances.Contains(existing)) _createdInstances.Add(existing);
+                if (existing != null && !_createdInstances.Contains(existing)) _createdInstances.Add(existing);
                 return 1;
             }
         }
@@ -246,10 +243,7 @@ namespace CalbeTor.Domain
         /// <summary>
         /// Lists only instances created in this process, not every package installed on disk.
         /// </summary>
-        public RunningInstanceSnapshot[] GetInstalledPackages()
-        {
-            lock (_createdInstances) return _createdInstances.Select(x => RunningInstanceSnapshot.FromInstance(x)).ToArray();
-        }
+        public RunningInstanceSnapshot[] GetInstalledPackages() => _createdInstances.Select(x => RunningInstanceSnapshot.FromInstance(x)).ToArray();
 
         public string GetInstanceSettings(string instanceName) => _packageSettingsStore.GetSettings(instanceName);
 
@@ -268,7 +262,7 @@ namespace CalbeTor.Domain
             _logger.Info("[{Instance}] Restarting...", instanceName);
             try
             {
-                var instance = FindInstance(instanceName);
+                var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
                 if (instance == null)
                     return 51;
 
@@ -293,7 +287,7 @@ namespace CalbeTor.Domain
             _logger.Info("[{Instance}] StartInstance...", instanceName);
             try
             {
-                var instance = FindInstance(instanceName);
+                var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
                 if (instance == null)
                     return 51;
 
@@ -320,7 +314,7 @@ namespace CalbeTor.Domain
             _logger.Info("[{Instance}] Stopping instance...", instanceName);
             try
             {
-                var instance = FindInstance(instanceName);
+                var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
                 if (instance == null)
                     return 51;
 
@@ -348,7 +342,7 @@ namespace CalbeTor.Domain
         /// </summary>
         public int ResetSettings(string instanceName)
         {
-            var instance = FindInstance(instanceName);
+            var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
             if (instance == null)
                 return 51;
             
@@ -482,15 +476,6 @@ namespace CalbeTor.Domain
 
         #region -- Private methods --
         /// <summary>
-        /// The list is read by the queue threads and changed by management calls, so every use of
-        /// it holds its lock.
-        /// </summary>
-        private PackageInstance FindInstance(string instanceName)
-        {
-            lock (_createdInstances) return _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
-        }
-
-        /// <summary>
         /// A disabled instance is still added to the list so it can be started later by name;
         /// exceptions are logged and never propagated, so one bad package does not stop the others.
         /// </summary>
@@ -501,7 +486,7 @@ namespace CalbeTor.Domain
                 var createdInstance = new PackageInstance(entity, _eventProvider, _logFactory);
                 string settingsJson = _packageSettingsStore.GetSettings(entity.InstanceName) ?? _packageManager.GetDefaultSettings(entity.PackageID);
 
-                lock (_createdInstances) _createdInstances.Add(createdInstance);
+                _createdInstances.Add(createdInstance);
 
                 if (ActiveSettings.IsPackageDisabled(entity.InstanceName))
                 {
@@ -550,7 +535,7 @@ namespace CalbeTor.Domain
                 else if (item.Data is StopPackageMessage stopMsg)
                 {
                     _logger.Info("[{Instance}] StopPackageMessage", item.InstanceName);
-                    var createdInstance = FindInstance(item.InstanceName);
+                    var createdInstance = _createdInstances.FirstOrDefault(x => x.InstanceName == item.InstanceName);
                     createdInstance?.StopError(stopMsg.Error);
                     return true;
                 }
@@ -601,7 +586,7 @@ namespace CalbeTor.Domain
                 else if (item.Data is StopPackageMessage stopMsg)
                 {
                     _logger.Info("[{Instance}] StopPackageMessage", item.InstanceName);
-                    var createdInstance = FindInstance(item.InstanceName);
+                    var createdInstance = _createdInstances.FirstOrDefault(x => x.InstanceName == item.InstanceName);
                     createdInstance?.StopError(stopMsg.Error);
                     return true;
                 }
@@ -653,7 +638,7 @@ namespace CalbeTor.Domain
         /// </summary>
         private void OnPackageEvent(string instanceName, EventMessage msg)
         {
-            var instance = FindInstance(instanceName);
+            var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
             if (msg.EventID == "Device.Connected") instance?.SetDeviceConnected(true);
             if (msg.EventID == "Device.Disconnected") instance?.SetDeviceConnected(false);
             if (msg.EventID == "Package.Connected") instance?.SetConnected(true);

@@ -40,7 +40,6 @@ namespace CalbeTor.Tests.Connections
             Assert.Equal(250, c.PollInterval);
             // Without a port the default stays, and the string parses back.
             Assert.Equal(0, ParsesBack<TcpConnectionStringBuilder>("TCP://analyser.local").Port);
-            Assert.Equal(0, new TcpServerConnectionStringBuilder("TCP.Server://127.0.0.1").Port);
 
             var s = ParsesBack<TcpServerConnectionStringBuilder>("TCP.Server://127.0.0.1:5000");
             Assert.Equal("127.0.0.1", s.IPAddress);

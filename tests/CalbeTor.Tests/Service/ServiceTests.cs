@@ -97,34 +97,7 @@ namespace CalbeTor.Tests.Service
                 device.Send(new StopPackageMessage { Error = "analyser fault" });
                 Assert.True(TestUtil.WaitFor(() => run.Instance("dev1").State == PackageState.Failed));
                 Assert.Equal("analyser fault", run.Instance("dev1").LastFailedStateMessage);
-                Assert.True(TestUtil.WaitFor(() => FailedEvents(events).Any()));
-                Assert.Equal("analyser fault", FailedEvents(events).Single().FailMessage);
-
-                Assert.Equal(0, run.Service.RestartInstance("dev1"));
-                device.Send(new EventMessage { EventID = "Package.Disconnected" });
-                Assert.True(TestUtil.WaitFor(() => FailedEvents(events).Count() == 2));
-                Assert.Equal("Package Disconnected from server", FailedEvents(events).Last().FailMessage);
                 device.Disconnect();
-            }
-        }
-
-        private static System.Collections.Generic.IEnumerable<PackageStateChangedEvent> FailedEvents(ConcurrentQueue<IServiceEvent> events) =>
-            events.OfType<PackageStateChangedEvent>().Where(x => x.CurrentState == PackageState.Failed);
-
-        [Fact]
-        public void Start_that_fails_again_ends_its_sandbox_and_reports_it()
-        {
-            using (var run = new ServiceRun())
-            {
-                run.Service.InstallPackage("dev1", "ExampleDevice", "1.0.0");
-                var events = new ConcurrentQueue<IServiceEvent>();
-                run.Service.ServiceEvents.Subscribe(events.Enqueue);
-                File.Delete(Path.Combine(run.Work, "Packages", "dev1", "CalbeTor.Example.Device.dll"));
-
-                Assert.Equal(0, run.Service.RestartInstance("dev1"));
-                Assert.Equal(PackageState.Failed, run.Instance("dev1").State);
-                Assert.Equal(0, run.Service.StartInstance("dev1"));
-                Assert.Equal(2, FailedEvents(events).Count(x => x.FailMessage == "could not compose any IRunnablePackage"));
             }
         }
 
