@@ -143,9 +143,7 @@ namespace CalbeTor.Connections.TCP
 
           // A zero-byte read means the peer closed the connection: it is reported as Poll does,
           // and the read loop ends.
-          _pollThread?.Change(Timeout.Infinite, Timeout.Infinite);
-          _socket.Client.Close();
-          _pollFailedCallback?.Invoke();
+          ReportPeerClosed();
           return;
         }
       }
@@ -176,14 +174,21 @@ namespace CalbeTor.Connections.TCP
         // connection.
         if (_socket != null && _socket.Connected && _socket.Client.Poll(5000, SelectMode.SelectRead) && (_socket.Available == 0))
         {
-          // Further polls stop first, so the callback runs once per detected disconnect.
-          _pollThread.Change(Timeout.Infinite, Timeout.Infinite);
-          _socket.Client.Close();
-          _pollFailedCallback?.Invoke();
+          ReportPeerClosed();
         }
       }
       catch
       { }
+    }
+
+    /// <summary>
+    /// Further polls stop first, so the callback runs once per detected disconnect.
+    /// </summary>
+    private void ReportPeerClosed()
+    {
+      _pollThread?.Change(Timeout.Infinite, Timeout.Infinite);
+      _socket.Client.Close();
+      _pollFailedCallback?.Invoke();
     }
   }
 
