@@ -11,7 +11,7 @@ namespace CalbeTor.Client.Svc {
         public static void Main(string[] args)
         {
             // Help text and parse errors are written to standard output.
-            var cmdintepreter = new CmdInterpreter(Console.WriteLine);
+            var cmdInterpreter = new CmdInterpreter(Console.WriteLine);
 
             // The container is built before the mode check, so ContainerRegistry reads
             // appSettings.json and creates the logger in every mode, including install, uninstall
@@ -25,14 +25,14 @@ namespace CalbeTor.Client.Svc {
             {
                 logger.Information("Starting user interactive");
 
-                cmdintepreter.AddOptionHelp();
-                var runConsoleWService = cmdintepreter.AddOption("c", "console").WithDescription("Run the service is console mode");
-                var installSwitch = cmdintepreter.AddOption("i", "install").WithDescription("Installs the service as a windows service");
-                var uninstall = cmdintepreter.AddOption("u", "uninstall").WithDescription("Uninstalls the windows service if present");
-                var dumpdefauls = cmdintepreter.AddOption("dds", "dump-default-settings").WithDescription("Dumps the default settings to do disc: defaultSettings.json");
-                var disabled = cmdintepreter.AddOption("d", "disable").WithDescription("Disable a package instance to start").RequiresArgument();
+                cmdInterpreter.AddOptionHelp();
+                var consoleSwitch = cmdInterpreter.AddOption("c", "console").WithDescription("Run the service is console mode");
+                var installSwitch = cmdInterpreter.AddOption("i", "install").WithDescription("Installs the service as a windows service");
+                var uninstall = cmdInterpreter.AddOption("u", "uninstall").WithDescription("Uninstalls the windows service if present");
+                var dumpDefaults = cmdInterpreter.AddOption("dds", "dump-default-settings").WithDescription("Dumps the default settings to do disc: defaultSettings.json");
+                var disabled = cmdInterpreter.AddOption("d", "disable").WithDescription("Disable a package instance to start").RequiresArgument();
 
-                cmdintepreter.Parse(args);
+                cmdInterpreter.Parse(args);
 
                 // The switches are tested in this order and only the first one present is acted
                 // on: install, uninstall, dump, disable, console.
@@ -48,7 +48,7 @@ namespace CalbeTor.Client.Svc {
                     CustomServiceInstaller.UninstallService();
                     return;  
                 }
-                else if(dumpdefauls.IsPresent)
+                else if(dumpDefaults.IsPresent)
                 {
                     Console.WriteLine("Dumping Settings..");
                     System.IO.File.WriteAllText("defaultSettings.json", JsonConvert.SerializeObject(new CalbeTor.Domain.DomainSettings()));
@@ -58,13 +58,13 @@ namespace CalbeTor.Client.Svc {
                 {
                     ConsoleService.Start(container, disabled.Value);
                 }
-                else if (runConsoleWService.IsPresent)
+                else if (consoleSwitch.IsPresent)
                 {
                     ConsoleService.Start(container);                    
                 }
                 else
                 {
-                    cmdintepreter.PrintHelp();
+                    cmdInterpreter.PrintHelp();
                     return;
                 }
             }

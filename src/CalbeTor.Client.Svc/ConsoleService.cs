@@ -88,8 +88,8 @@ namespace CalbeTor.Client.Svc
                                 {
                                     // Results only prints and then falls through to return 0, so
                                     // it always reports Successful.
-                                    var result1 = calbetorService.LastResults();
-                                    PrintList("Last 5 results", result1.ToList(), (r, i) => $"OrderID: {r.Header.OrderID}");
+                                    var results = calbetorService.LastResults();
+                                    PrintList("Last 5 results", results.ToList(), (r, i) => $"OrderID: {r.Header.OrderID}");
                                 }
                                 else if(x == "Stop")
                                 {

@@ -29,7 +29,7 @@ namespace CalbeTor.Client.Svc
                 // The level starts at Information and is then replaced from the settings. With no
                 // Log section the level is Error.
                 var loggingLevel = new LoggingLevelSwitch(Serilog.Events.LogEventLevel.Information);
-                loggingLevel.MinimumLevel = settings.Log.LevelToSeriloLevel();
+                loggingLevel.MinimumLevel = settings.Log.LevelToSerilogLevel();
 
                 Serilog.ILogger logger = null;
                 // In both modes the rolling file sink is added only when Log.LogFile is set:

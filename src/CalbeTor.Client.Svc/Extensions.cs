@@ -24,7 +24,7 @@ namespace CalbeTor.Client.Svc
         /// Missing settings map to Error. Only "info" and "warn" are recognised, in any case.
         /// Anything else, including "debug", gives Error.
         /// </summary>
-        public static LogEventLevel LevelToSeriloLevel(this LogSettings self)
+        public static LogEventLevel LevelToSerilogLevel(this LogSettings self)
         {
             if (self == null)
                 return LogEventLevel.Error;

@@ -32,21 +32,21 @@ namespace CalbeTor.Client.Svc.CommandLine
             {
                 // The last argument gets an empty string as its next value. For example, ["d",
                 // "a;b"] gives d the value "a;b" and then skips it.
-                if (!ParseCommands(args[i], (i < args.Length - 1 ? args[i + 1] : string.Empty), out bool nextArgWAsValue))
+                if (!ParseCommands(args[i], (i < args.Length - 1 ? args[i + 1] : string.Empty), out bool nextArgWasValue))
                     return false;
 
                 // Skip because the next was an value to a switch.
-                if (nextArgWAsValue)
+                if (nextArgWasValue)
                     i++;
             }
 
             return true;
         }
 
-        private bool ParseCommands(string arg, string nextArg, out bool nextArgWAsValue)
+        private bool ParseCommands(string arg, string nextArg, out bool nextArgWasValue)
         {
             bool matched = false;
-            nextArgWAsValue = false; 
+            nextArgWasValue = false; 
 
             foreach (Option o in List)
             {
@@ -60,7 +60,7 @@ namespace CalbeTor.Client.Svc.CommandLine
                     // An option with RequiresArgument takes the following argument as its value,
                     // and that argument is skipped. With "c d a;b", "d" is parsed as a switch.
                     if (o.Value == nextArg)
-                        nextArgWAsValue = true;
+                        nextArgWasValue = true;
                 }                
                 
             }
@@ -75,7 +75,7 @@ namespace CalbeTor.Client.Svc.CommandLine
             {
                 if (o.Required && !o.IsPresent)
                 {
-                    _consoleOut($"Option '{o.ShortSwtich}' is required but not present");
+                    _consoleOut($"Option '{o.ShortSwitch}' is required but not present");
                     return false;
                 }                    
             }
@@ -83,9 +83,9 @@ namespace CalbeTor.Client.Svc.CommandLine
             return true;
         }
 
-        public Option AddOption(string shortSwitch, string longswitch)
+        public Option AddOption(string shortSwitch, string longSwitch)
         {
-            var o = new Option(shortSwitch, longswitch);
+            var o = new Option(shortSwitch, longSwitch);
             List.Add(o);
             return o;
         }
@@ -104,7 +104,7 @@ namespace CalbeTor.Client.Svc.CommandLine
             _consoleOut(CreateColumn("".PadRight(30, '-'), "".PadRight(30, '-'), 30));
             foreach(Option o in List)
             {                                
-                _consoleOut(CreateColumn((o.ShortSwtich + ", " + o.LongSwitch).PadRight(30), o.Description.PadRight(30), 30));
+                _consoleOut(CreateColumn((o.ShortSwitch + ", " + o.LongSwitch).PadRight(30), o.Description.PadRight(30), 30));
             }
         }
         
@@ -118,13 +118,13 @@ namespace CalbeTor.Client.Svc.CommandLine
             matched = false;
             // Matching is case-insensitive against the bare names with no dash stripping, so "c"
             // and "console" match but "-c" does not.
-            if (String.Compare(o.ShortSwtich.ToLower(), arg.ToLower(), true) == 0  || String.Compare(o.LongSwitch.ToLower(), arg.ToLower(), true) == 0)
+            if (String.Compare(o.ShortSwitch.ToLower(), arg.ToLower(), true) == 0  || String.Compare(o.LongSwitch.ToLower(), arg.ToLower(), true) == 0)
             {
                 matched = true;
 
                 if (o.RequiresArg && string.IsNullOrEmpty(nextArg))
                 {
-                    _consoleOut($"switch '{o.ShortSwtich}' requires and argument");
+                    _consoleOut($"switch '{o.ShortSwitch}' requires and argument");
                     return false;
                 }                                                
 
@@ -134,7 +134,7 @@ namespace CalbeTor.Client.Svc.CommandLine
                 {
                     if(nextArg.StartsWith("-") || nextArg.StartsWith("--"))
                     {                        
-                        _consoleOut($"switch '{o.ShortSwtich}' requires and argument");
+                        _consoleOut($"switch '{o.ShortSwitch}' requires and argument");
                         return false;
                     }
                 }

@@ -5,7 +5,7 @@ namespace CalbeTor.Client.Svc.CommandLine
     /// </summary>
     public class Option
     {
-        public string ShortSwtich { get; }
+        public string ShortSwitch { get; }
         public string LongSwitch { get; }
         public string Description { get; private set; } = string.Empty;
         public bool RequiresArg { get; private set; }
@@ -15,7 +15,7 @@ namespace CalbeTor.Client.Svc.CommandLine
 
         public Option(string shortSwitch, string longSwitch)
         {
-            ShortSwtich = shortSwitch;
+            ShortSwitch = shortSwitch;
             LongSwitch = longSwitch;
         }
 
