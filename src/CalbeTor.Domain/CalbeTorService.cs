@@ -25,18 +25,18 @@ namespace CalbeTor.Domain
         /// Servers only enqueue incoming data, and handling happens on the queue callbacks, so no
         /// pipe callback runs routing logic directly.
         /// </summary>
-        public CalbeTorService(DomainSettings settings, IRemotePackageService remoteService, IPackageStore packageStore, IPackageSettingsStore packageSettingsStore, IManagementServer managementSever, ILogFactory logfactory)
+        public CalbeTorService(DomainSettings settings, IRemotePackageService remoteService, IPackageStore packageStore, IPackageSettingsStore packageSettingsStore, IManagementServer managementServer, ILogFactory logFactory)
         {
             _eventProvider = new EventProvider();
             _settings = settings;
-            _logFactory = logfactory;
-            _logger = logfactory.Create<CalbeTorService>();
-            _packageManager = new PackageManager(remoteService, packageStore, _eventProvider, logfactory);
+            _logFactory = logFactory;
+            _logger = logFactory.Create<CalbeTorService>();
+            _packageManager = new PackageManager(remoteService, packageStore, _eventProvider, logFactory);
             _packageSettingsStore = packageSettingsStore;
-            _managemenetServer = managementSever;
+            _managementServer = managementServer;
 
             _labDeviceDataQueue = new AsyncQueue<PackageQueueItem>("LabDeviceData", null);
-            _labProviderDataQueue = new AsyncQueue<PackageQueueItem>("LabProviderData", new ComWrapLogger(logfactory));
+            _labProviderDataQueue = new AsyncQueue<PackageQueueItem>("LabProviderData", new ComWrapLogger(logFactory));
             _ordersCache = new CircularBuffer<LabDeviceOrder>(100);
             _resultCache = new CircularBuffer<LabDeviceResult>(100);
             _createdInstances = new List<PackageInstance>();
@@ -71,7 +71,7 @@ namespace CalbeTor.Domain
             }
             // Synchronisation starts only after installed instances have been started.
             _packageManager.StartSynchronizePackages(_settings.AllowPreReleasePackages, _settings.RemoteUpdateIntervalMinutes);
-            _managemenetServer.Start(this);
+            _managementServer.Start(this);
             _logger.Info(".. started");
         }
 
@@ -82,9 +82,9 @@ namespace CalbeTor.Domain
         public void Stop()
         {
             _logger.Info("Stopping CalbeTor Serivce ....");
-            _packageManager.StopSynchroinzePackages();
+            _packageManager.StopSynchronizePackages();
             _logger.Info("Stopping MgrService");
-            _managemenetServer.Stop();
+            _managementServer.Stop();
             
 
             // A failing instance is logged and skipped so the remaining ones are still stopped.
@@ -268,7 +268,7 @@ namespace CalbeTor.Domain
 
                 instance.Stop();
                 string settingsJson = _packageSettingsStore.GetSettings(instance.InstanceName) ?? _packageManager.GetDefaultSettings(instance.PackageID);
-                instance.Start(settingsJson, _settings.IsTranceEnabled(instance.InstanceName));
+                instance.Start(settingsJson, _settings.IsTraceEnabled(instance.InstanceName));
 
                 return 0; // success
             }
@@ -495,7 +495,7 @@ namespace CalbeTor.Domain
                 else
                 {
                     _logger.Info("[{Instance}] Starting Instance of type {PackageType} ...", entity.InstanceName, entity.PackageID);
-                    createdInstance.Start(settingsJson, _settings.IsTranceEnabled(entity.InstanceName));
+                    createdInstance.Start(settingsJson, _settings.IsTraceEnabled(entity.InstanceName));
                 }
             }
             catch (Exception ex)
@@ -679,11 +679,11 @@ namespace CalbeTor.Domain
             _logger.Error(ex, "Error in Provider Server");
         }
 
-        private void OnMaxQueueTimeExceeded(string arg1, PackageQueueItem arg2)
+        private void OnMaxQueueTimeExceeded(string queueName, PackageQueueItem item)
         {
-            _logger.Error("Max Queue time exceeded in queue {name} of item {type}", arg1, arg2.Data.GetType().ToString());
-            if (arg2.Data is LabDeviceOrder order) OnDeviceOrderFailed(order);
-            if (arg2.Data is LabDeviceResult result) OnDeviceResultFailed(result);
+            _logger.Error("Max Queue time exceeded in queue {name} of item {type}", queueName, item.Data.GetType().ToString());
+            if (item.Data is LabDeviceOrder order) OnDeviceOrderFailed(order);
+            if (item.Data is LabDeviceResult result) OnDeviceResultFailed(result);
         }
         #endregion
 
@@ -691,7 +691,7 @@ namespace CalbeTor.Domain
         private readonly ILogger _logger;
         private readonly ILogFactory _logFactory;
         private readonly IPackageSettingsStore _packageSettingsStore;
-        private readonly IManagementServer _managemenetServer;
+        private readonly IManagementServer _managementServer;
         private readonly PackageManager _packageManager;
         private readonly AsyncQueue<PackageQueueItem> _labDeviceDataQueue;
         private readonly AsyncQueue<PackageQueueItem> _labProviderDataQueue;

@@ -59,7 +59,7 @@ namespace CalbeTor.Domain
         /// <summary>
         /// Case-insensitive match; a null or empty list means no instance gets trace logging.
         /// </summary>
-        public bool IsTranceEnabled(string instance)
+        public bool IsTraceEnabled(string instance)
         {
             if (TraceInstances == null || TraceInstances.Length == 0) return false;
 

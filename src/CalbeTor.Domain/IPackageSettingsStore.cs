@@ -4,6 +4,6 @@ namespace CalbeTor.Domain
     {
         string GetSettings(string instanceName);
         void StoreSettings(string instanceName, string jsonObject);
-        int SetSettingProperty(string instanceNAme, string propertyPath, object value);
+        int SetSettingProperty(string instanceName, string propertyPath, object value);
     }
 }

@@ -2,7 +2,7 @@ namespace CalbeTor.Domain
 {
     public interface IRemotePackageService
     {
-        RemotePackage[] GetAvaialbePackages();
+        RemotePackage[] GetAvailablePackages();
 
         byte[] DownloadPackage(string name, string version);
 

@@ -21,7 +21,7 @@ namespace CalbeTor.Domain
        private readonly IEventPublisher _eventPublisher;
 
        private readonly Timer _remoteSyncTimer;
-       private volatile bool _includePreReleas;
+       private volatile bool _includePreRelease;
        private int _remoteUpdateIntervalMin;
 
        private int _packageReferenceMajor;
@@ -36,7 +36,7 @@ namespace CalbeTor.Domain
 
            _packageReferenceMajor = typeof(PackageSandbox).Assembly.GetName().Version.Major;
            _logger = logFactory.Create<PackageManager>();
-           _remoteSyncTimer = new Timer(x => this.SynchroinzeWithRemote(), null, Timeout.Infinite, Timeout.Infinite);
+           _remoteSyncTimer = new Timer(x => this.SynchronizeWithRemote(), null, Timeout.Infinite, Timeout.Infinite);
        }
 
        public IEnumerable<InstanceEntity> GetInstalledPackages()
@@ -121,10 +121,10 @@ namespace CalbeTor.Domain
        }
 
        //Remote Package Synchronizing
-       public void StartSynchronizePackages(bool includePrerealse, int remoteUpdateIntervalMin)
+       public void StartSynchronizePackages(bool includePreRelease, int remoteUpdateIntervalMin)
        {
             this._remoteUpdateIntervalMin = remoteUpdateIntervalMin;
-            this._includePreReleas = includePrerealse;
+            this._includePreRelease = includePreRelease;
             if (remoteUpdateIntervalMin < 0) return;
             _remoteSyncTimer.Change(10, Timeout.Infinite);
        }
@@ -132,7 +132,7 @@ namespace CalbeTor.Domain
        /// <summary>
        /// A synchronisation still running does not re-arm the timer after this; Start arms it again.
        /// </summary>
-       public void StopSynchroinzePackages()
+       public void StopSynchronizePackages()
        {
             lock (_remoteSyncTimer)
             {
@@ -141,7 +141,7 @@ namespace CalbeTor.Domain
             }
        }
 
-       private void SynchroinzeWithRemote()
+       private void SynchronizeWithRemote()
        {
            _remoteSyncTimer.Change(Timeout.Infinite, Timeout.Infinite);
            _logger.Info("Synchronizing packages...");
@@ -149,7 +149,7 @@ namespace CalbeTor.Domain
            try
            {
                 var remotes = new List<RemotePackage>();
-               var remotePackages = this._remoteService.GetAvaialbePackages();
+               var remotePackages = this._remoteService.GetAvailablePackages();
 
                foreach (var package in remotePackages)
                {
@@ -199,7 +199,7 @@ namespace CalbeTor.Domain
            }
            catch(Exception ex)
            {
-                this._logger.Error(ex, "Failed to SynchroinzeWithRemote");
+                this._logger.Error(ex, "Failed to SynchronizeWithRemote");
            }finally
            {
                lock (_remoteSyncTimer)

@@ -27,7 +27,7 @@ namespace CalbeTor.Communication.Serialization
         /// changed JSON; no JSON counts as an empty object. Null when the JSON is invalid or the path
         /// runs through a value that is not an object.
         /// </summary>
-        public static string SetJsonPropery(string json, string propertyPath, object value)
+        public static string SetJsonProperty(string json, string propertyPath, object value)
         {
             try
             {

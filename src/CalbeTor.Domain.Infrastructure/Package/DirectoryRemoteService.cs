@@ -37,7 +37,7 @@ namespace CalbeTor.Domain.Infrastructure.Package
         /// Groups the zip files by package name, so "a_1.0.0.zip" and "a_1.1.0.zip" give one entry
         /// "a" with both versions, in directory listing order.
         /// </summary>
-        public RemotePackage[] GetAvaialbePackages()
+        public RemotePackage[] GetAvailablePackages()
         {
             var dirInfo = new DirectoryInfo(_packagesFolder);
             return dirInfo.GetFiles("*.zip")

@@ -32,7 +32,7 @@ namespace CalbeTor.Domain.Infrastructure.Package
             }
         }
 
-        public RemotePackage[] GetAvaialbePackages()
+        public RemotePackage[] GetAvailablePackages()
         {
             using (var client = new HttpClient())
             using (var response = AsyncHelper.RunSync(() => client.GetAsync(_baseUrl ?? "")))
@@ -41,7 +41,7 @@ namespace CalbeTor.Domain.Infrastructure.Package
                 {
                     return JsonConvert.DeserializeObject<RemotePackage[]>(response.Content.ReadAsStringAsync().Result);
                 }
-                _logger.Error("GetAvaialbePackages returned non-success response code: {statusCode}", response.StatusCode);
+                _logger.Error("GetAvailablePackages returned non-success response code: {statusCode}", response.StatusCode);
                 // A failed request gives an empty list rather than an exception.
                 return new RemotePackage[0];
             }

@@ -138,10 +138,10 @@ namespace CalbeTor.Tests.Communication
         [Fact]
         public void Json_property_is_set_at_a_path()
         {
-            Assert.Equal("{\"a\":1,\"ConnectionString\":\"TCP://h:1\"}", NewtonSerializer.SetJsonPropery("{\"a\":1}", "ConnectionString", "TCP://h:1"));
-            Assert.Equal("{\"x\":{\"y\":true}}", NewtonSerializer.SetJsonPropery(null, "x.y", true));
-            Assert.Null(NewtonSerializer.SetJsonPropery("{\"x\":3}", "x.y", 1));
-            Assert.Null(NewtonSerializer.SetJsonPropery("not json", "x", 1));
+            Assert.Equal("{\"a\":1,\"ConnectionString\":\"TCP://h:1\"}", NewtonSerializer.SetJsonProperty("{\"a\":1}", "ConnectionString", "TCP://h:1"));
+            Assert.Equal("{\"x\":{\"y\":true}}", NewtonSerializer.SetJsonProperty(null, "x.y", true));
+            Assert.Null(NewtonSerializer.SetJsonProperty("{\"x\":3}", "x.y", 1));
+            Assert.Null(NewtonSerializer.SetJsonProperty("not json", "x", 1));
         }
     }
 }

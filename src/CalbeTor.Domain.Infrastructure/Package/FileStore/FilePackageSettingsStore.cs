@@ -16,11 +16,11 @@ namespace CalbeTor.Domain.Infrastructure.Package.FileStore
         private readonly Dictionary<string, string> _settings;
         private readonly string _storageFile;
         private readonly ILogger _logger;
-        public FilePackageSettingsStore(string  filename, ILogFactory logfactory)
+        public FilePackageSettingsStore(string  filename, ILogFactory logFactory)
         {
             _storageFile = filename;
             _settings = new Dictionary<string, string>();
-            _logger = logfactory.Create<FilePackageSettingsStore>();
+            _logger = logFactory.Create<FilePackageSettingsStore>();
             Load();
         }
 
@@ -43,10 +43,10 @@ namespace CalbeTor.Domain.Infrastructure.Package.FileStore
         /// Same rule as the database store: if the JSON rewrite returns null, SaveSettingFailed is
         /// returned and nothing is persisted.
         /// </summary>
-        public int SetSettingProperty(string instanceNAme, string propertyPath, object value)
+        public int SetSettingProperty(string instanceName, string propertyPath, object value)
         {
-            var json = NewtonSerializer.SetJsonPropery(
-                GetSettings(instanceNAme),
+            var json = NewtonSerializer.SetJsonProperty(
+                GetSettings(instanceName),
                 propertyPath,
                 value
                 );
@@ -55,7 +55,7 @@ namespace CalbeTor.Domain.Infrastructure.Package.FileStore
             {
                 return (int)ApiErrors.SaveSettingFailed;
             }
-            StoreSettings(instanceNAme, json);
+            StoreSettings(instanceName, json);
             return (int)ApiErrors.Success;
         }
 

@@ -31,7 +31,7 @@ namespace CalbeTor.Domain.Infrastructure.Package.LiteDBStore
         /// </summary>
         public int SetSettingProperty(string instanceName, string propertyPath, object value)
         {
-            var json = NewtonSerializer.SetJsonPropery(
+            var json = NewtonSerializer.SetJsonProperty(
                 GetSettings(instanceName),
                 propertyPath,
                 value
