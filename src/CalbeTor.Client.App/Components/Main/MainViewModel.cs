@@ -39,7 +39,7 @@ namespace CalbeTor.Client.App.Components.Main
 			_vmFactory = factory;
 			CmdOpenMainMenu = new DelegateCommand(x => { IsMainMenuOpened = !IsMainMenuOpened; });
 
-			MenuCollection = new SelectableCollection<MainMenuItem>(OnSelecteMenuItemChanged);
+			MenuCollection = new SelectableCollection<MainMenuItem>(OnSelectedMenuItemChanged);
 			// Menu order matters: the first entry is the view shown at start-up.
 			MenuCollection.Items.Add(new MainMenuItem("Overview", new OverviewTabViewModel(factory)));
 			MenuCollection.Items.Add(new MainMenuItem("Packages", new PackagesTabCtrlViewModel(factory)));
@@ -63,7 +63,7 @@ namespace CalbeTor.Client.App.Components.Main
 		}
 
 
-		private void OnSelecteMenuItemChanged()
+		private void OnSelectedMenuItemChanged()
 		{
 			// A cleared selection or reselecting the current view changes nothing. The menu closes
 			// only after an actual switch.

@@ -43,14 +43,14 @@ namespace CalbeTor.Client.App.Components.Overview
 			var devicesSub = service.InstalledPackages.Connect()
 								.Filter(x => x.TypeOfPackage == PackageTypes.LabDevice)
 								.ObserveOn(scheduler.MainThread)
-								.Transform(x => new PackageInstanceViewModel(x, service, serializer, snack, scheduler, OnOpenInstaceDetails))
+								.Transform(x => new PackageInstanceViewModel(x, service, serializer, snack, scheduler, OnOpenInstanceDetails))
 								.Bind(_devicePackages)
 								.DisposeMany().Subscribe();
 
 			var providersSub = service.InstalledPackages.Connect()
 								 .Filter(x => x.TypeOfPackage == PackageTypes.LabProvider)
 								 .ObserveOn(scheduler.MainThread)
-								.Transform(x => new PackageInstanceViewModel(x, service, serializer, snack, scheduler, OnOpenInstaceDetails))
+								.Transform(x => new PackageInstanceViewModel(x, service, serializer, snack, scheduler, OnOpenInstanceDetails))
 								 .Bind(_providerPackages)
 								 .DisposeMany().Subscribe();
 
@@ -80,7 +80,7 @@ namespace CalbeTor.Client.App.Components.Overview
 		/// <summary>
 		/// Focuses the tab that already shows this instance instead of opening a duplicate.
 		/// </summary>
-		private void OnOpenInstaceDetails(PackageInstanceViewModel vm)
+		private void OnOpenInstanceDetails(PackageInstanceViewModel vm)
 		{
 			CurrentController.ShowInNewOrFocusExistingTab(vm);
 		}

@@ -392,21 +392,21 @@ namespace CalbeTor.Client.App.Components.Packages
             if (order == null) return;
             // Opens a new tab titled with the OrderID, holding indented JSON with null properties
             // omitted.
-            var manyText = new TextTabViewModel($"Order: {order.Header.OrderID}")
+            var textTab = new TextTabViewModel($"Order: {order.Header.OrderID}")
             {
                 Text = JsonConvert.SerializeObject(order, Formatting.Indented, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore })
             };
-            CurrentController.ShowInNewTab(manyText);
+            CurrentController.ShowInNewTab(textTab);
         }
 
         private void OnCmdResultDoubleClick(LabDeviceResult result)
         {
             if (result == null) return;
-            var manyText = new TextTabViewModel($"Result: {result.Header.OrderID}")
+            var textTab = new TextTabViewModel($"Result: {result.Header.OrderID}")
             {
                 Text = JsonConvert.SerializeObject(result, Formatting.Indented, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore })
             };
-            CurrentController.ShowInNewTab(manyText);
+            CurrentController.ShowInNewTab(textTab);
         }
 
         #region Processors
@@ -434,13 +434,13 @@ namespace CalbeTor.Client.App.Components.Packages
 
         private void ProcessServiceEvent(IServiceEvent evt)
         {
-            if (evt is InstanceEvent kk)
+            if (evt is InstanceEvent instanceEvent)
             {
                 // Events for other instances are dropped.
-                if (kk.InstanceName != InstanceName) return;
-                this.PackageEvents.Add(new PackageEventViewModel(ProcessPackageEvent(kk)));
+                if (instanceEvent.InstanceName != InstanceName) return;
+                this.PackageEvents.Add(new PackageEventViewModel(ProcessPackageEvent(instanceEvent)));
             }
-            else if (evt is RemotePackageEvent rem && rem.PackageID == _instance.PackageId)
+            else if (evt is RemotePackageEvent remoteEvent && remoteEvent.PackageID == _instance.PackageId)
             {
                 if ( evt is RemotePackageAddedEvent added) {
                     // The new version goes to the top of the list and becomes the selection.

@@ -25,10 +25,10 @@ namespace CalbeTor.Client.App.ViewModels.Validation
         {
             // Runs before the derived constructor body, so rules see only field initializer values
             // and no ErrorsChanged handler is attached yet.
-            DemandErrorStoreInitalized();
+            DemandErrorStoreInitialized();
         }
 
-        protected void DemandErrorStoreInitalized()
+        protected void DemandErrorStoreInitialized()
         {
             if (_errorStore == null)
             {

@@ -73,9 +73,9 @@ namespace CalbeTor.Client.App.ViewModels.Validation
             return (null);
         }
 
-        public void AddRule(string property, string errorMEssage, Func<bool> validator)
+        public void AddRule(string property, string errorMessage, Func<bool> validator)
         {
-            _rules.Add(new Rule(property, errorMEssage, validator));
+            _rules.Add(new Rule(property, errorMessage, validator));
         }
 
         public void AddRule(Expression<Func<T, object>> propertyExpression, string errorMessage, Func<bool> validator)
