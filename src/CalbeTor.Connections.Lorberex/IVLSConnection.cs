@@ -18,7 +18,7 @@ namespace CalbeTor.Connections.Lorberex
         private AxIxviTor.AxLORBEREXClient _client;
         private SynchronizationContext _ocxContext;
         private Thread _ocxThread;
-        private System.Windows.Forms.Timer _timer2;
+        private System.Windows.Forms.Timer _pollTimer;
         private IVLSConnectionStringBuilder _builder;
         private Action _onConnectionChangedCallback;
         private Action<string> _onFileReceivedCallback;
@@ -50,7 +50,7 @@ namespace CalbeTor.Connections.Lorberex
         public override void Close() {
             _ocxContext.ExecuteSync(() =>
             {
-                _timer2.Stop();
+                _pollTimer.Stop();
                 var result = _client.Stop();
                 lock (_deviceLock)
                 {
@@ -104,8 +104,8 @@ namespace CalbeTor.Connections.Lorberex
                     }
 
                     //we fire a timer every two seconds
-                    if(!_timer2.Enabled) {
-                        _timer2.Start();
+                    if(!_pollTimer.Enabled) {
+                        _pollTimer.Start();
                     }
                 }
                 catch(Exception e) {
@@ -135,7 +135,7 @@ namespace CalbeTor.Connections.Lorberex
         }
 
         public void SetConnectionStateChangedCallback(Action onChanged) {
-            _onConnectionChangedCallback = onChanged;;
+            _onConnectionChangedCallback = onChanged;
         }
 
         public void SetFileReceivedCallback(Action<string> onFileReceived) {
@@ -178,9 +178,9 @@ namespace CalbeTor.Connections.Lorberex
                     _client.CreateControl();
 
                     //we setup a 2 seconds timer query for devices
-                    _timer2 = new System.Windows.Forms.Timer();
-                    _timer2.Interval = TIMER_INTERVAL;
-                    _timer2.Tick += formsTimer_Tick;
+                    _pollTimer = new System.Windows.Forms.Timer();
+                    _pollTimer.Interval = TIMER_INTERVAL;
+                    _pollTimer.Tick += formsTimer_Tick;
                     // Signalled before Application.Run, because Run blocks until Application.Exit
                     // is called.
                     ocxWaiter.Set();
@@ -250,7 +250,7 @@ namespace CalbeTor.Connections.Lorberex
             catch(Exception ex) {
                 //on error assume devices are gone
                 _connectedDevicesCount = 0;
-                _connectedDevices = new VetLabStation[0];;
+                _connectedDevices = new VetLabStation[0];
                 _onConnectionChangedCallback?.Invoke();
 
                 var timer = (sender as System.Windows.Forms.Timer);

@@ -11,7 +11,7 @@ namespace CalbeTor.Connections.Directory
     /// </summary>
     public class DirectoryPollConnection : DeviceConnection
     {
-        private Timer _watchThread;
+        private Timer _pollTimer;
         private DirectoryInfo _baseDir;
         private DirectoryInfo _errorFolder;
         private DirectoryInfo _handledFolder;
@@ -23,7 +23,7 @@ namespace CalbeTor.Connections.Directory
         /// <summary>
         /// Connected means the timer exists; Close sets it back to null.
         /// </summary>
-        public override bool IsConnected => _watchThread != null;
+        public override bool IsConnected => _pollTimer != null;
         public string SearchPattern { get; private set; }
 
         public DirectoryInfo HandledFolder => _handledFolder;
@@ -108,9 +108,9 @@ namespace CalbeTor.Connections.Directory
         {
             // Stops further callbacks before disposing; this requires a prior Open, since the
             // timer is null otherwise.
-            _watchThread.Change(-1, -1);
-            _watchThread.Dispose();
-            _watchThread = null;
+            _pollTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _pollTimer.Dispose();
+            _pollTimer = null;
         }
 
         public override void Open()
@@ -132,7 +132,7 @@ namespace CalbeTor.Connections.Directory
 
             // One-shot timer, first run after 1 s; each run re-arms it in its finally block, so
             // polls never overlap.
-            _watchThread = new Timer((x) => CheckForFiles(), null, 1000, -1);
+            _pollTimer = new Timer((x) => CheckForFiles(), null, 1000, Timeout.Infinite);
         }
 
         public override void Send(byte[] data)
@@ -207,7 +207,7 @@ namespace CalbeTor.Connections.Directory
                 // Re-arm for the next poll unless Close has already nulled or disposed the timer.
                 try
                 {
-                    _watchThread?.Change(_pollIntervalMs, -1);
+                    _pollTimer?.Change(_pollIntervalMs, Timeout.Infinite);
                 }
                 catch (ObjectDisposedException)
                 {

@@ -20,7 +20,7 @@ namespace CalbeTor.Connections.TCP
 
     private TcpClient _socket;
     private Thread _listenThread;
-    private Timer _pollThread;
+    private Timer _pollTimer;
 
     private Action _pollFailedCallback;
 
@@ -52,11 +52,11 @@ namespace CalbeTor.Connections.TCP
     public override void Close()
     {
       // The timer is stopped before the socket goes, so Poll cannot run against a disposed client.
-      if (_pollThread != null)
+      if (_pollTimer != null)
       {
-        _pollThread.Change(Timeout.Infinite, Timeout.Infinite);
-        _pollThread.Dispose();
-        _pollThread = null;
+        _pollTimer.Change(Timeout.Infinite, Timeout.Infinite);
+        _pollTimer.Dispose();
+        _pollTimer = null;
       }
 
       if (_listenThread != null)
@@ -88,7 +88,7 @@ namespace CalbeTor.Connections.TCP
       // Zero or a negative interval disables polling; otherwise the first check runs after 100 ms.
       if (PollSocketInterval > 0)
       {
-        _pollThread = new Timer(x => Poll(), null, 100, PollSocketInterval);
+        _pollTimer = new Timer(x => Poll(), null, 100, PollSocketInterval);
       }
     }
 
@@ -186,7 +186,7 @@ namespace CalbeTor.Connections.TCP
     /// </summary>
     private void ReportPeerClosed()
     {
-      _pollThread?.Change(Timeout.Infinite, Timeout.Infinite);
+      _pollTimer?.Change(Timeout.Infinite, Timeout.Infinite);
       _socket.Client.Close();
       _pollFailedCallback?.Invoke();
     }

@@ -28,7 +28,7 @@ namespace CalbeTor.Package.Protocols
 
         public override IDisposable Subscribe(IObserver<TOut> observer)
         {
-            var couple = base.Subscribe(observer);
+            var subscription = base.Subscribe(observer);
 
             // The upstream is subscribed once, for the first subscriber, and released when the
             // last handle is disposed; each handle detaches its own observer.
@@ -40,7 +40,7 @@ namespace CalbeTor.Package.Protocols
                 );
             }
             return new CompositeDisposable(
-                couple,
+                subscription,
                 new Release(this)
             );
         }
