@@ -45,14 +45,14 @@ namespace CalbeTor.Client.Svc
                     case ConsoleKey.U:
                         // IndexSelect returns the callback's code: 0 is success, and -1 means the
                         // typed index was not a number.
-                        if (IndexSelect("Select package to uninstall", ListInstalledPackages(calbetorService.PackageManager), x => calbetorService.UninstallPackage(x.InstanceName)) == 0)
+                        if (IndexSelect("Select package to uninstall", ListInstalledPackages(calbetorService.PackageManager), x => calbetorService.UninstallPackage(x.InstanceName)) == ReturnCodes.SUCCESS)
                             ColoredConsole.WriteLineGreen("Uninstall Successful");
                         break;
                     case ConsoleKey.I:
                         // The install chain picks a package by its 1-based number, then asks for
                         // an instance name and installs that package's ID and version string under
                         // it.
-                        if (IndexSelect("Select package to install: ", ListInstallablePackages(calbetorService), x => InputText($"Type instance name", x, (y, z) => calbetorService.InstallPackage(y, z.PackageID, z.Version.ToString()))) == 0)
+                        if (IndexSelect("Select package to install: ", ListInstallablePackages(calbetorService), x => InputText($"Type instance name", x, (y, z) => calbetorService.InstallPackage(y, z.PackageID, z.Version.ToString()))) == ReturnCodes.SUCCESS)
                         {
                             ColoredConsole.WriteLineGreen("Install Successful");
                         }
@@ -100,10 +100,10 @@ namespace CalbeTor.Client.Svc
                                     return IndexSelect("Select instance: ", ListInstalledPackages(calbetorService.PackageManager), y => calbetorService.ResetSettings(y.InstanceName));
                                 }
 
-                                return 0;
+                                return ReturnCodes.SUCCESS;
                             }
                             );
-                        if (res == 0)
+                        if (res == ReturnCodes.SUCCESS)
                             ColoredConsole.WriteLineGreen("Successful");
                         else
                             ColoredConsole.WriteLineYellow($"Failed ({res})");
@@ -137,7 +137,7 @@ namespace CalbeTor.Client.Svc
 
                             return -1;
                         } );
-                        if (d == 0)
+                        if (d == ReturnCodes.SUCCESS)
                             ColoredConsole.WriteLineGreen("Successful");
                         else
                             ColoredConsole.WriteLineRed($"Failed ({d})");

@@ -131,17 +131,17 @@ namespace CalbeTor.Domain
             {
                 if (_createdInstances.FirstOrDefault(x => x.InstanceName == instanceName) != null)
                 {
-                    return 22;
+                    return ReturnCodes.INSTALL_DUP_INSTANCE;
                 }
                 // An existing installation under the same name is removed first; 32 means there
                 // was none, which is not an error here.
                 var result = UninstallPackage(instanceName);
 
-                if (result != 0 && result != 32)
+                if (result != ReturnCodes.SUCCESS && result != ReturnCodes.UNINSTALL_NOTFOUND)
                 {
                     return result;
                 }
-                else if (result == 32)
+                else if (result == ReturnCodes.UNINSTALL_NOTFOUND)
                 {
                     _logger.Info("Instance {package} was not previously installed", instanceName);
                 }
@@ -149,12 +149,12 @@ namespace CalbeTor.Domain
                 InstanceEntity entity = _packageManager.InstallPackage(instanceName, packageName, version, _settings.PackageInstallLocation);
                 _logger.Info("Package Instance " + entity.InstanceName + " of package " + entity.PackageID + " installed");
                 HandleStartInstance(entity);
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed to install package {name}", packageName);
-                return 21;
+                return ReturnCodes.INSTALL_FAILED;
             }
         }
 
@@ -170,7 +170,7 @@ namespace CalbeTor.Domain
                 var selected = _packageManager.GetInstalledPackages().Where(x => x.InstanceName == instanceName).FirstOrDefault();
                 if (selected == null)
                 {
-                    return 32;
+                    return ReturnCodes.UNINSTALL_NOTFOUND;
                 }
                 var existing = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
 
@@ -182,16 +182,16 @@ namespace CalbeTor.Domain
 
                 if (!_packageManager.UninstallPackage(instanceName))
                 {
-                    return 32;
+                    return ReturnCodes.UNINSTALL_NOTFOUND;
                 }
 
                 _logger.Info("... Uninstalled", instanceName);
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed to uninstall package {instance}", instanceName);
-                return 31;
+                return ReturnCodes.UNINSTALL_FAILED;
             }
         }
 
@@ -212,7 +212,7 @@ namespace CalbeTor.Domain
                 }
 
                 var entity = _packageManager.GetInstalledPackages().FirstOrDefault(x => x.InstanceName == instanceName);
-                if (entity == null) return 51;
+                if (entity == null) return ReturnCodes.INSTANCE_NOTFOUND;
 
                 var updated = _packageManager.Update(entity, version);
                 // No update was applied, so the previous instance is put back into the list,
@@ -220,7 +220,7 @@ namespace CalbeTor.Domain
                 if (updated == null)
                 {
                     if (existing != null) _createdInstances.Add(existing);
-                    return 1;
+                    return ReturnCodes.FAIL;
                 }
 
                 existing = new PackageInstance(updated, _eventProvider, _logFactory);
@@ -229,14 +229,14 @@ namespace CalbeTor.Domain
                 // Unlike HandleStartInstance, tracing is always off here and the disabled list is
                 // not checked.
                 existing.Start(settingsJson, false);
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed update package");
                 // As when no update was applied, the instance stays listed, though stopped.
                 if (existing != null && !_createdInstances.Contains(existing)) _createdInstances.Add(existing);
-                return 1;
+                return ReturnCodes.FAIL;
             }
         }
 
@@ -250,7 +250,7 @@ namespace CalbeTor.Domain
         public int SetInstanceSettings(string instanceName, string jsonObject)
         {
             _packageSettingsStore.StoreSettings(instanceName, jsonObject);
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         /// <summary>
@@ -264,18 +264,18 @@ namespace CalbeTor.Domain
             {
                 var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
                 if (instance == null)
-                    return 51;
+                    return ReturnCodes.INSTANCE_NOTFOUND;
 
                 instance.Stop();
                 string settingsJson = _packageSettingsStore.GetSettings(instance.InstanceName) ?? _packageManager.GetDefaultSettings(instance.PackageID);
                 instance.Start(settingsJson, _settings.IsTraceEnabled(instance.InstanceName));
 
-                return 0; // success
+                return ReturnCodes.SUCCESS;
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed to restart Instance {name}", instanceName);
-                return 1;
+                return ReturnCodes.FAIL;
             }
         }
 
@@ -289,20 +289,20 @@ namespace CalbeTor.Domain
             {
                 var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
                 if (instance == null)
-                    return 51;
+                    return ReturnCodes.INSTANCE_NOTFOUND;
 
                 if (instance.State == PackageState.Running)
-                    return 52;
+                    return ReturnCodes.INSTANCE_RUNNING;
 
                 string settingsJson = _packageSettingsStore.GetSettings(instance.InstanceName) ?? _packageManager.GetDefaultSettings(instance.PackageID);
                 instance.Start(settingsJson, false);
 
-                return 0; // success
+                return ReturnCodes.SUCCESS;
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed to start Instance {name}", instanceName);
-                return 1;
+                return ReturnCodes.FAIL;
             }
         }
 
@@ -316,18 +316,18 @@ namespace CalbeTor.Domain
             {
                 var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
                 if (instance == null)
-                    return 51;
+                    return ReturnCodes.INSTANCE_NOTFOUND;
 
                 if (instance.State == PackageState.Stopped || instance.State == PackageState.Failed)
-                    return 53;
+                    return ReturnCodes.INSTANCE_STOPPED;
 
                 instance.Stop();
-                return 0; // success
+                return ReturnCodes.SUCCESS;
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed to stop Instance {name}", instanceName);
-                return 1;
+                return ReturnCodes.FAIL;
             }
         }
 
@@ -344,10 +344,10 @@ namespace CalbeTor.Domain
         {
             var instance = _createdInstances.FirstOrDefault(x => x.InstanceName == instanceName);
             if (instance == null)
-                return 51;
+                return ReturnCodes.INSTANCE_NOTFOUND;
             
             _packageSettingsStore.StoreSettings(instanceName, null);
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         /// <summary>
@@ -369,7 +369,7 @@ namespace CalbeTor.Domain
         /// </summary>
         public int Debug(DebugOptions options)
         {
-            if (options == null) return 1;
+            if (options == null) return ReturnCodes.FAIL;
 
             if (options.GenerateOrder)
             {
@@ -471,7 +471,7 @@ namespace CalbeTor.Domain
                 }));
             }
 
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         #region -- Private methods --

@@ -133,7 +133,7 @@ namespace CalbeTor.Domain.Infrastructure.Management
                 return null;
             }
             var error = _runningService.UpdateInstanceSettings(args.InstanceName, args.Arg1, args.Arg2);
-            if(error != 0)
+            if(error != ReturnCodes.SUCCESS)
             {
                 _logger.Error("UpdateSettings failed with error code: {code}", error);
                 return null;

@@ -176,7 +176,7 @@ namespace CalbeTor.Client.App.Components.Packages
             {
                 var result = await _service.UpdatePackage(_instance.InstanceName, version);
                 // Zero is success; any other code is shown to the user.
-                if (result == 0)
+                if (result == ReturnCodes.SUCCESS)
                 {
                     _snack.Publish(SnackMessage.BuildOK("Update Succefull"));
                 }
@@ -238,7 +238,7 @@ namespace CalbeTor.Client.App.Components.Packages
 
                 // The tab is not closed here; that happens when the PackageUninstalledEvent arrives.
                 var result = await _service.UninstallInstance(_instance.InstanceName);
-                if (result == 0)
+                if (result == ReturnCodes.SUCCESS)
                 {
                     _snack.Publish(SnackMessage.BuildOK("Uninstall Succefully"));
                 }
@@ -264,7 +264,7 @@ namespace CalbeTor.Client.App.Components.Packages
                     {
                         var result = await _service.StopInstance(this.InstanceName);
 
-                        if (result == 0)
+                        if (result == ReturnCodes.SUCCESS)
                         {
                             _snack.Publish(SnackMessage.BuildOK("Package Stopped"));
                         }
@@ -287,7 +287,7 @@ namespace CalbeTor.Client.App.Components.Packages
             try
             {
                 var result = await _service.RestartInstance(_instance.InstanceName);
-                if (result == 0)
+                if (result == ReturnCodes.SUCCESS)
                 {
                     _snack.Publish(SnackMessage.BuildOK($"Package restarted"));
                 }
@@ -368,7 +368,7 @@ namespace CalbeTor.Client.App.Components.Packages
                     if (!String.IsNullOrEmpty(result))
                     {
                         var saveResult = await _service.SaveSettings(this._instance.InstanceName, result);
-                        if (saveResult != 0)
+                        if (saveResult != ReturnCodes.SUCCESS)
                         {
                             this._snack.Publish(SnackMessage.BuildFail($"Save Settings returned {saveResult}"));
                         }

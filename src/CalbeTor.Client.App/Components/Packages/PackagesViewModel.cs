@@ -2,6 +2,7 @@ using DynamicData.Binding;
 using System;
 using CalbeTor.Client.App.ViewModels;
 using CalbeTor.Client.App.Domain;
+using CalbeTor.Domain;
 using DynamicData;
 using System.Reactive.Linq;
 using CalbeTor.Client.App.Components.Shared;
@@ -81,11 +82,11 @@ namespace CalbeTor.Client.App.Components.Packages
 				int installResult = await _service.InstallPackage(dlg.InstanceName, package.ID, package.SelectedVersion);
 				// The service answers 22 when the instance name is already taken and 0 on success.
 				// Any other code shows no message.
-				if (installResult == 22)
+				if (installResult == ReturnCodes.INSTALL_DUP_INSTANCE)
 				{
 					_snack.Publish(SnackMessage.BuildFail($"There is already an instance named '{dlg.InstanceName}'"));
 				}
-				else if (installResult == 0f)
+				else if (installResult == ReturnCodes.SUCCESS)
 				{
 					_snack.Publish(SnackMessage.BuildOK("Installation Succeeded"));
 				}
