@@ -324,8 +324,7 @@ namespace AxIxviTor
 			{
 				throw new AxHost.InvalidActiveXStateException("Start", AxHost.ActiveXInvokeKind.MethodInvoke);
 			}
-			short retVal = this.ocx.Start(clientId, connectionName);
-			return retVal;
+			return this.ocx.Start(clientId, connectionName);
 		}
 
 		/// <summary>
@@ -338,8 +337,7 @@ namespace AxIxviTor
 			{
 				throw new AxHost.InvalidActiveXStateException("GetLastErrorMessage", AxHost.ActiveXInvokeKind.MethodInvoke);
 			}
-			string retVal = this.ocx.GetLastErrorMessage();
-			return retVal;
+			return this.ocx.GetLastErrorMessage();
 		}
 
 		/// <summary>
@@ -351,8 +349,7 @@ namespace AxIxviTor
 			{
 				throw new AxHost.InvalidActiveXStateException("Register", AxHost.ActiveXInvokeKind.MethodInvoke);
 			}
-			string retVal = this.ocx.Register();
-			return retVal;
+			return this.ocx.Register();
 		}
 
 		/// <summary>
@@ -365,8 +362,7 @@ namespace AxIxviTor
 			{
 				throw new AxHost.InvalidActiveXStateException("Unregister", AxHost.ActiveXInvokeKind.MethodInvoke);
 			}
-			short retVal = this.ocx.Unregister(clientId);
-			return retVal;
+			return this.ocx.Unregister(clientId);
 		}
 
 		/// <summary>
@@ -379,8 +375,7 @@ namespace AxIxviTor
 			{
 				throw new AxHost.InvalidActiveXStateException("SendData", AxHost.ActiveXInvokeKind.MethodInvoke);
 			}
-			short retVal = this.ocx.SendData(xml);
-			return retVal;
+			return this.ocx.SendData(xml);
 		}
 
 		/// <summary>
@@ -393,8 +388,7 @@ namespace AxIxviTor
 			{
 				throw new AxHost.InvalidActiveXStateException("GetApplications", AxHost.ActiveXInvokeKind.MethodInvoke);
 			}
-			object retVal = this.ocx.GetApplications();
-			return retVal;
+			return this.ocx.GetApplications();
 		}
 
 		/// <summary>
@@ -407,8 +401,7 @@ namespace AxIxviTor
 			{
 				throw new AxHost.InvalidActiveXStateException("Stop", AxHost.ActiveXInvokeKind.MethodInvoke);
 			}
-			short retVal = this.ocx.Stop();
-			return retVal;
+			return this.ocx.Stop();
 		}
 
 		protected override void CreateSink()

@@ -10,9 +10,8 @@ namespace CalbeTor.Domain.Infrastructure
         /// </summary>
         public static string GetFileNameNoExtension(this FileInfo fi)
         {
-            string filename = Path.ChangeExtension(fi.Name, string.Empty)
+            return Path.ChangeExtension(fi.Name, string.Empty)
                 .TrimEnd('.');
-            return filename;
         }
 
     }

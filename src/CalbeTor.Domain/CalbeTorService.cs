@@ -41,15 +41,15 @@ namespace CalbeTor.Domain
             _resultCache = new CircularBuffer<LabDeviceResult>(100);
             _createdInstances = new List<PackageInstance>();
 
-            _labDeviceServer = new PackageServer("CalbeTor.LabDevicePipe", new Action<string, object>((i, d) =>
+            _labDeviceServer = new PackageServer("CalbeTor.LabDevicePipe", (i, d) =>
             {
                 _labDeviceDataQueue.Add(new PackageQueueItem(i, d));
-            }), new Action<Exception>(OnLabDeviceServerError));
+            }, OnLabDeviceServerError);
 
-            _labProviderServer = new PackageServer("CalbeTor.LabProviderPipe", new Action<string, object>((i, d) =>
+            _labProviderServer = new PackageServer("CalbeTor.LabProviderPipe", (i, d) =>
             {
                 _labProviderDataQueue.Add(new PackageQueueItem(i, d));
-            }), new Action<Exception>(OnLabProviderServerError));
+            }, OnLabProviderServerError);
         }
 
         /// <summary>

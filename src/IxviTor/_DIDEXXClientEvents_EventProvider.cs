@@ -25,7 +25,7 @@ namespace IxviTor {
             // FindConnectionPoint throws, m_ConnectionPoint stays null, and the next add runs Init
             // again.
             m_ConnectionPointContainer.FindConnectionPoint(ref guid, out pCP);
-            m_ConnectionPoint = (IConnectionPoint)pCP;
+            m_ConnectionPoint = pCP;
             // Create ArrayList.
             m_aEventSinkHelpers = new ArrayList();
         }

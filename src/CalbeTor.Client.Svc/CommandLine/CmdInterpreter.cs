@@ -14,7 +14,7 @@ namespace CalbeTor.Client.Svc.CommandLine
         /// <summary>
         /// Output is discarded.
         /// </summary>
-        public CmdInterpreter() : this(new Action<string>(EmptyOutput))
+        public CmdInterpreter() : this(EmptyOutput)
         {            
         }
 

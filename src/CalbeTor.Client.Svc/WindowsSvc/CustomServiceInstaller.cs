@@ -40,8 +40,7 @@ namespace CalbeTor.Client.Svc.WindowsSvc
 
         public static bool IsServiceInstalled()
         {
-            var x = ServiceController.GetServices().Any(s => s.ServiceName == ServiceName);
-            return x;
+            return ServiceController.GetServices().Any(s => s.ServiceName == ServiceName);
         }
 
         public static void StopService()

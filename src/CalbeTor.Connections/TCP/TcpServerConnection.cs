@@ -145,7 +145,7 @@ namespace CalbeTor.Connections.TCP
         {
           TcpClient client = this._listener.AcceptTcpClient();
           // Each client gets its own reader thread, not marked as background.
-          Thread thread = new Thread(new ParameterizedThreadStart(ListenForClientData));
+          Thread thread = new Thread(ListenForClientData);
           thread.Start(client);
         }
       }
