@@ -9,16 +9,16 @@ namespace CalbeTor.Package.Protocols
     /// </summary>
     public class SendWrapper<T> : ISendObservable<T>
     {
-        private Action<byte[]> _sendhandler;
+        private Action<byte[]> _sendHandler;
         private IObservable<T> _source;
         public SendWrapper(IObservable<T> source, Action<byte[]> sendHandler)
         {
             _source = source;
-            _sendhandler = sendHandler;
+            _sendHandler = sendHandler;
         }
         public void Send(byte[] data)
         {
-            _sendhandler(data);
+            _sendHandler(data);
         }
 
         public IDisposable Subscribe(IObserver<T> observer)
