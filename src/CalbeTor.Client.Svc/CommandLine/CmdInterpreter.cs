@@ -129,7 +129,7 @@ namespace CalbeTor.Client.Svc.CommandLine
                 }                                                
 
                 // A value that starts with "-" is rejected, so option values cannot begin with a
-                // dash.
+                // dash. A switch without an argument leaves the next word to be parsed as a switch.
                 if(o.RequiresArg)
                 {
                     if(nextArg.StartsWith("-") || nextArg.StartsWith("--"))
@@ -137,11 +137,6 @@ namespace CalbeTor.Client.Svc.CommandLine
                         _consoleOut($"switch '{o.ShortSwitch}' requires and argument");
                         return false;
                     }
-                }
-                
-                // A switch without an argument leaves the next word to be parsed as a switch.
-                if(o.RequiresArg)
-                {
                     o.Value = nextArg;
                 }
                                     
